@@ -1,0 +1,6 @@
+namespace MarkdownReader;
+
+/// <summary>One line matching in a folder search.</summary>
+sealed record SearchHit(string Path, int Line, string Snippet)
+{
+}
