@@ -545,6 +545,9 @@ internal static class AppSettings
         catch { /* settings are best-effort */ }
     }
 
+    /// <summary>Writes the settings now, as when a window closes; nothing is told.</summary>
+    public static void Flush() => SaveQuiet();
+
     private static void Save()
     {
         SaveQuiet();

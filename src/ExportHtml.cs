@@ -109,7 +109,7 @@ internal static class ExportHtml
 
     private static IElement Styled(string html, (string Selector, string Css)[] styles)
     {
-        var root = Parse(html, out _);
+        Parse(html, out var root);
         // Each entry is appended to any existing style in array order, so a later entry wins for
         // the same property. That is how "th" overrides "th, td", and ":not(pre) > code" adds to
         // "code".

@@ -38,3 +38,16 @@ internal enum TrialPhase
     Active = 1,
     Expired = 2,
 }
+
+/// <summary>What the licence service said about a key.</summary>
+internal abstract record LicenseResult
+{
+    /// <summary>The key is good; InstanceId names this activation.</summary>
+    public sealed record Valid(string InstanceId, string Licensee) : LicenseResult;
+
+    /// <summary>The service refused the key, for the reason given.</summary>
+    public sealed record Invalid(string Reason) : LicenseResult;
+
+    /// <summary>No answer could be had, so nothing is known about the key.</summary>
+    public sealed record Unavailable(string Reason) : LicenseResult;
+}

@@ -55,6 +55,9 @@ namespace MarkdownReader {
         [LibraryImport(Lib)] public static partial int posix_spawn_file_actions_init(nint actions);
         [LibraryImport(Lib)] public static partial int posix_spawn_file_actions_destroy(nint actions);
         [LibraryImport(Lib)] public static partial int posix_spawn_file_actions_adddup2(nint actions, int fd, int newfd);
+        [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)] public static partial int posix_spawn_file_actions_addopen(nint actions, int fd, string path, int oflag, uint mode);
+        [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)] public static partial int posix_spawn_file_actions_addchdir_np(nint actions, string path);
+        [LibraryImport(Lib, StringMarshalling = StringMarshalling.Utf8)] public static partial int posix_spawn(out int pid, string path, nint fileActions, nint attrp, nint[] argv, nint[] envp);
         [LibraryImport(Lib, SetLastError = true)] public static partial int posix_openpt(int flags);
         [LibraryImport(Lib, SetLastError = true)] public static partial int grantpt(int fd);
         [LibraryImport(Lib, SetLastError = true)] public static partial int unlockpt(int fd);

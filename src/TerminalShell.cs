@@ -7,7 +7,7 @@ namespace MarkdownReader;
 internal sealed record Shell(string Path, ShellKind Kind, string CommandLine);
 
 /// <summary>Where an agent command was found, and whether it was on the shell's own PATH.</summary>
-internal sealed record AgentLocation(string Path, bool OnShellPath);
+internal sealed record AgentLocation(string Path, bool OnPath = false);
 
 /// <summary>Where Claude Code was found, and whether it was on the shell's own PATH.</summary>
 internal sealed record ClaudeLocation(string Path, bool OnShellPath);
@@ -265,7 +265,7 @@ internal static class TerminalShell
                                   IEnumerable<string> args, Func<string, bool> fileExists)
     {
         string toRun;
-        if (location.OnShellPath)
+        if (location.OnPath)
         {
             var folder = System.IO.Path.GetDirectoryName(location.Path) ?? "";
             // PowerShell picks a .ps1 over a .cmd or .exe of the same name in one folder. When a
@@ -321,7 +321,7 @@ internal static class TerminalShell
         // No known install paths are checked for Claude Code.
         var location = FindAgent("claude", shellPathDirs, otherDirs, Array.Empty<string>(),
             extensions, fileExists);
-        return location == null ? null : new(location.Path, location.OnShellPath);
+        return location == null ? null : new(location.Path, location.OnPath);
     }
 
     public static string RunClaude(ShellKind kind, ClaudeLocation claude,

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace MarkdownReader;
 
-internal static class Program
+internal static partial class Program
 {
     public const string AppName = "Markdown Reader";
 
@@ -93,12 +93,6 @@ internal static class Program
         if (context.Start())
             Application.Run(context);
     }
-
-    /// <summary>
-    /// The open dialog's filter lists these extensions by hand; keep the two in step.
-    /// </summary>
-    public static readonly string[] MarkdownExtensions =
-        [".md", ".markdown", ".mdown", ".mkd", ".markdn", ".mdtext"];
 
     public static OpenFileDialog MakeOpenDialog() => new()
     {
