@@ -1,7 +1,4 @@
-using System.Security;
 using System.Security.Cryptography;
-using System.Text;
-using Microsoft.Win32;
 
 namespace MarkdownReader;
 
@@ -79,19 +76,19 @@ internal static partial class Edition
     /// above Trial, or their initialisers would read null.
     /// </summary>
     private static readonly LicenseStore Store = new(
-        Path.Combine(AppSettings.AppDataFolder, "license.dat"), new DpapiProtector());
+        Path.Combine(AppSettings.AppDataFolder, "license.dat"), new KeyFileProtector(Path.Combine(Xdg.DataFolder, "license.key")));
 
     public static event Action? Changed;
 
     public static StoredLicense? License { get; private set; } = Store.Load();
 
     /// <summary>
-    /// Where the trial start date lives: a DPAPI blob inside AppDataFolder and a
-    /// registry value, independently.
+    /// Where the trial start date lives: a private file in the config folder and another in the
+    /// data folder, independently.
     /// </summary>
     private static readonly TrialStore TrialRecords = new([
-        new DpapiTrialFile(Path.Combine(AppSettings.AppDataFolder, "trial.dat")),
-        new RegistryTrialValue()
+        new TrialFile(Path.Combine(Xdg.ConfigFolder, "trial")),
+        new TrialFile(Path.Combine(Xdg.DataFolder, "trial"))
     ]);
 
     /// <summary>
@@ -258,7 +255,7 @@ internal static partial class Edition
     public static void NotifyChanged() => Changed?.Invoke();
 
     /// <summary>
-    /// Identifies this activation to the verifier, for example "DESKTOP-01 (Windows)".
+    /// Identifies this activation to the verifier, for example "desktop-01 (Linux)".
     /// </summary>
-    private static string InstanceName => $"{Environment.MachineName} (Windows)";
+    private static string InstanceName => $"{Environment.MachineName} (Linux)";
 }
