@@ -46,8 +46,8 @@ internal static class ResourceScheme
         byte[]? bytes = path == null ? null : Bytes(path);
         if (bytes == null)
         {
-            URISchemeResponse missing = URISchemeResponse.New(
-                MemoryInputStream.NewFromBytes(GLib.Bytes.New(Array.Empty<byte>())), 0);
+            // An empty stream: GLib.Bytes cannot be made from no bytes in this binding.
+            URISchemeResponse missing = URISchemeResponse.New(MemoryInputStream.New(), 0);
             missing.SetStatus(404, "Not Found");
             missing.SetContentType("text/plain");
             request.FinishWithResponse(missing);
