@@ -131,27 +131,29 @@ internal static partial class BrandedPdf
             : ParseColor("#1F4E79");
     }
 
-    static IFontResolver CreateFontResolver() => new WindowsFontResolver();
+    static IFontResolver CreateFontResolver() => new LinuxFontResolver();
 
-    /// <summary>Serves every family as regular or bold (italic gets the upright face) from Segoe UI, falling back to Arial.</summary>
-    sealed class WindowsFontResolver : IFontResolver, IFontResolverMarker
+    /// <summary>The logo as an image; null for no path, or a file that is missing or cannot be read (SVG among them).</summary>
+    static XImage? LoadLogo(string? path)
     {
-        static readonly string Fonts = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
+        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+        try { return XImage.FromFile(path); }
+        catch (Exception) { return null; }   // any decoding failure means no header image, not a failed export
+    }
 
-        /// <summary>
-        /// Every family maps to one of two faces, so italic requests get the upright face.
-        /// </summary>
+    /// <summary>Serves every family as regular or bold (italic gets the upright face) from the sans-serif faces FontFiles finds.</summary>
+    sealed class LinuxFontResolver : IFontResolver, IFontResolverMarker
+    {
         public FontResolverInfo ResolveTypeface(string familyName, bool bold, bool italic)
             => new(bold ? "bold" : "regular");
+
         public byte[] GetFont(string faceName)
         {
-            foreach (var file in faceName == "bold" ? new[] { "segoeuib.ttf", "arialbd.ttf" } : new[] { "segoeui.ttf", "arial.ttf" })
-            {
-                var p = Path.Combine(Fonts, file);
-                if (File.Exists(p)) return File.ReadAllBytes(p);
-            }
-            // Throws when neither Segoe UI nor Arial is installed.
-            throw new FileNotFoundException("Couldn't find Segoe UI or Arial in " + Fonts);
+            var bold = faceName == "bold";
+            // A missing bold face falls back to the regular one.
+            var file = FontFiles.Find(bold) ?? (bold ? FontFiles.Find(false) : null);
+            return file is not null ? File.ReadAllBytes(file)
+                : throw new FileNotFoundException("Couldn't find a sans-serif TrueType font (DejaVu Sans, Noto Sans, Liberation Sans or FreeSans).");
         }
     }
 }

@@ -12,7 +12,7 @@ MIRROR=${MIRROR:-$(awk '/^URIs:/ {print $2; exit}' /etc/apt/sources.list.d/*.sou
 DOTNET_DIR=$(dirname "$(readlink -f "$(command -v dotnet)")")
 REPO=$(cd "$(dirname "$0")/.." && pwd)
 PKGS="libadwaita-1-0 libgtk-4-1 libgtksourceview-5-0 libwebkitgtk-6.0-4 xvfb xauth dbus dbus-user-session
-  fonts-dejavu-core libicu76 ca-certificates libssl3t64 libstdc++6 zlib1g xdotool imagemagick"
+  fonts-dejavu-core poppler-utils libicu76 ca-certificates libssl3t64 libstdc++6 zlib1g xdotool imagemagick"
 STAMP="$R/.mdr-packages"
 
 in_root() {
