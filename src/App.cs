@@ -128,7 +128,7 @@ internal sealed class App
     {
         // The user's copies of the bundled documents open as the bundled document,
         // so they stay read-only and never land in the recents list.
-        if (path != null && BundledDocument.All.FirstOrDefault(d => AppSettings.SamePath(d.CopyPath, path)) is { } bundled)
+        if (path != null && BundledDocument.All.FirstOrDefault(d => AppSettings.SamePath(d.FilePath, path)) is { } bundled)
         {
             OpenBundled(bundled);
             return;
@@ -152,9 +152,9 @@ internal sealed class App
         RefreshMenus();
     }
 
-    public void OpenUntitled(string text) => Track(new MainWindow(this, recreateFrom: text));
+    public void OpenUntitled(string text) => Track(new MainWindow(this, null, initialText: text));
 
-    public void OpenGuide(string anchor) => OpenBundled(BundledDocument.Guide, anchor);
+    public void OpenGuide(string? anchor = null) => OpenBundled(BundledDocument.UserGuide, anchor);
 
     /// <summary>Opens the Pro feature tour.</summary>
     public void OpenProTour() => OpenBundled(BundledDocument.ProTour);
@@ -171,11 +171,11 @@ internal sealed class App
         string path;
         try
         {
-            path = Unpack(doc);
+            path = doc.Extract();
         }
         catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
         {
-            await Dialogs.InfoAsync(ActiveWindow?.Window, $"\"{doc.Title}\" couldn't be opened.", ex.Message);
+            await Dialogs.InfoAsync(ActiveWindow?.Window, $"\"{doc.WindowTitle}\" couldn't be opened.", ex.Message);
             return;
         }
         var window = new MainWindow(this, path, bundled: doc);
@@ -191,14 +191,14 @@ internal sealed class App
     private static string Unpack(BundledDocument doc)
     {
         byte[] bytes = ResourceScheme.Bytes(doc.Name + ".md")
-            ?? throw new FileNotFoundException($"\"{doc.Title}\" is missing from this copy of the app.");
-        WriteReadOnly(doc.CopyPath, bytes);
+            ?? throw new FileNotFoundException($"\"{doc.WindowTitle}\" is missing from this copy of the app.");
+        WriteReadOnly(doc.FilePath, bytes);
 
         if (doc.ImageFolder is { } images)
             foreach (string relative in ResourceScheme.PathsUnder(images))
                 WriteReadOnly(Path.Combine(Xdg.CacheFolder, relative), ResourceScheme.Bytes(relative));
 
-        return doc.CopyPath;
+        return doc.FilePath;
     }
 
     private static void WriteReadOnly(string path, byte[] bytes)
@@ -306,6 +306,12 @@ internal sealed class App
             }
         }
         _app.Quit();
+    }
+
+    /// <summary>Ends the application once no window is open and Pro does not hold it.</summary>
+    public void Quit()
+    {
+        if (_windows.Count == 0 && !_held) _app.Quit();
     }
 
     public Task CheckForUpdatesAsync(Gtk.Window? owner) =>

@@ -7,7 +7,7 @@ internal static class Dialogs
 
     /// <summary>An adw::AlertDialog with arbitrary responses. Escape and clicking away pick the Cancel
     /// response when there is one, else the first response.</summary>
-    public static Task<string> ChooseAsync(Gtk.Widget parent, string heading, string body, IEnumerable<(string Id, string Label)> responses, string? suggested = null, string? destructive = null)
+    public static Task<string> ChooseAsync(Gtk.Widget? parent, string heading, string body, IEnumerable<(string Id, string Label)> responses, string? suggested = null, string? destructive = null)
     {
         var dialog = Adw.AlertDialog.New(heading, body);
         string? first = null;
@@ -37,7 +37,7 @@ internal static class Dialogs
     }
 
     /// <summary>An informational message with one OK button.</summary>
-    public static Task InfoAsync(Gtk.Widget parent, string heading, string body = "")
+    public static Task InfoAsync(Gtk.Widget? parent, string heading, string body = "")
         => ChooseAsync(parent, heading, body, [("ok", "OK")]);
 
     /// <summary>Yes/No question. Cancel unless the user confirms.</summary>
@@ -86,11 +86,11 @@ internal static class Dialogs
     }
 
     /// <summary>Open dialog for markdown files (plus an "All files" filter). Empty list on cancel.</summary>
-    public static Task<List<string>> OpenMarkdownFilesAsync(Gtk.Window parent, string? folder)
+    public static Task<List<string>> OpenMarkdownFilesAsync(Gtk.Window? parent = null, string? folder = null)
         => OpenFilesAsync(parent, "Open Markdown File", folder, MarkdownFilter(), Filter("All files", "*"));
 
     /// <summary>Open dialog returning any number of chosen local file paths. An empty list means cancel.</summary>
-    public static async Task<List<string>> OpenFilesAsync(Gtk.Window parent, string title, string? folder,
+    public static async Task<List<string>> OpenFilesAsync(Gtk.Window? parent, string title, string? folder,
         params Gtk.FileFilter[] filters)
     {
         var dialog = MakeFileDialog(title, folder, filters);
@@ -113,7 +113,7 @@ internal static class Dialogs
     }
 
     /// <summary>Open dialog returning the chosen local file path, or null on cancel.</summary>
-    public static async Task<string?> OpenFileAsync(Gtk.Window parent, string title, string? folder,
+    public static async Task<string?> OpenFileAsync(Gtk.Window parent, string title, string? folder = null,
         params Gtk.FileFilter[] filters)
     {
         var dialog = MakeFileDialog(title, folder, filters);

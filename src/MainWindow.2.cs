@@ -63,6 +63,24 @@ internal sealed partial class MainWindow
         return true;
     }
 
+    /// <summary>Drops the browser's own entries from a page's context menu: navigation, reloading,
+    /// opening or downloading in new windows, and the inspector. Copying and selecting stay.</summary>
+    private static void TrimContextMenu(WebKit.ContextMenu menu)
+    {
+        for (var i = (int)menu.GetNItems() - 1; i >= 0; i--)
+        {
+            if (menu.GetItemAtPosition((uint)i) is { } item && item.GetStockAction() is
+                WebKit.ContextMenuAction.GoBack or WebKit.ContextMenuAction.GoForward or WebKit.ContextMenuAction.Stop
+                or WebKit.ContextMenuAction.Reload or WebKit.ContextMenuAction.OpenLinkInNewWindow
+                or WebKit.ContextMenuAction.DownloadLinkToDisk or WebKit.ContextMenuAction.OpenImageInNewWindow
+                or WebKit.ContextMenuAction.DownloadImageToDisk or WebKit.ContextMenuAction.OpenFrameInNewWindow
+                or WebKit.ContextMenuAction.InspectElement or WebKit.ContextMenuAction.OpenVideoInNewWindow
+                or WebKit.ContextMenuAction.OpenAudioInNewWindow or WebKit.ContextMenuAction.DownloadVideoToDisk
+                or WebKit.ContextMenuAction.DownloadAudioToDisk)
+                menu.Remove(item);
+        }
+    }
+
     private bool IsOwnPage(string uri)
     {
         if (uri == "about:blank")
@@ -171,7 +189,7 @@ internal sealed partial class MainWindow
     {
         // `??` binds looser than `+`, so a bundled title never gets the unsaved marker. An unsaved
         // file shows as "• notes.md".
-        string title = _bundled?.Title ?? (IsDirty ? "• " : "") + DisplayName;
+        string title = _bundled?.WindowTitle ?? (IsDirty ? "• " : "") + DisplayName;
         _title.SetTitle(title);
         _title.SetSubtitle(IsBundled ? "Read-only" : _path != null
             ? PosixShell.AbbreviatePath(BaseDir, Xdg.Home, 60)
@@ -259,36 +277,6 @@ internal sealed partial class MainWindow
         }
         RefreshAuthorship();
         await RefreshFindCountAsync();
-    }
-
-    /// <summary>Scrolls the preview to where the document says it should be, once the page can.</summary>
-    private async Task ApplyPendingPositionAsync()
-    {
-        if (_closed)
-        {
-            return;
-        }
-        string? anchor = _pendingAnchor;
-        // Pending positions are consumed once, so a later load doesn't jump again.
-        _pendingAnchor = null;
-        double fraction = _pendingScroll;
-        _pendingScroll = 0;
-
-        // A heading anchor wins; the fraction is used only when there is no anchor or the heading
-        // isn't found.
-        if (anchor != null
-            && await ScriptStringAsync("window.mdScrollToHeading && window.mdScrollToHeading(\""
-                                       + JavaScriptString.Quote(anchor) + "\") ? 'ok' : 'no'") == "ok")
-        {
-            return;
-        }
-        // A fraction of 0 needs no script, since a fresh page starts at the top.
-        if (fraction > 0)
-        {
-            // The invariant culture keeps a decimal point that JavaScript can parse, never a
-            // comma.
-            await RunScriptAsync("window.mdScrollTo && window.mdScrollTo(" + fraction.ToString(CultureInfo.InvariantCulture) + ");");
-        }
     }
 
     /// <summary>The stylesheet that carries the user's font, size, line height and width settings.</summary>
@@ -586,59 +574,7 @@ internal sealed partial class MainWindow
     }
 
     // ---- modes --------------------------------------------------------------
-    private bool Editing => _mode != ViewMode.Preview;
-
-    private async void SetMode(ViewMode mode, bool force = false)
-    {
-        if (mode == _mode && !force)
-        {
-            return;
-        }
-        // Bundled documents are always shown as a preview.
-        if (IsBundled)
-        {
-            mode = ViewMode.Preview;
-        }
-        // The fraction is read from the pane being left, before _mode changes. Edit reads the
-        // editor; Preview and Split read the page.
-        double paneFraction = _mode == ViewMode.Edit
-            ? (double)_editor.ScrollFraction
-            : await PreviewScrollFractionAsync();
-        _mode = mode;
-        if (_mode == ViewMode.Preview)
-        {
-            HideInfoBar();
-        }
-        // Keep the editor collapsed while it's not on screen — even the hidden paned pays for it otherwise.
-        ((Gtk.Widget)_editor.Widget).SetVisible(_mode != ViewMode.Preview);
-        _view.SetVisibleChildName(_mode == ViewMode.Preview ? PreviewName : EditorName);
-        FadeIn(_view);
-        ShowLinkStatus(null);
-        if (_mode == ViewMode.Preview)
-        {
-            // Leaving editing asks to save. Cancel keeps the preview with the edits still unsaved.
-            _editor.ScrollToFraction(paneFraction);
-            await ConfirmSaveChangesAsync();
-        }
-        else
-        {
-            // Kept so RememberFileState and the next render can reuse the preview's position.
-            _previewFraction = paneFraction;
-            if (_ready)
-            {
-                await ApplyPendingPositionAsync();
-            }
-        }
-        UpdateToolbar();
-        UpdateOutline();
-        _edit.SelectionChanged();
-        SetActiveHeading(null);
-        ScrollSidebarToTop();
-        if (_ready)
-        {
-            await RefreshFindCountAsync();
-        }
-    }
+    private bool Editing => _mode != ViewMode.Read;
 
     private void FadeIn(Widget widget)
     {
@@ -735,7 +671,7 @@ internal sealed partial class MainWindow
             dirty = !await Dialogs.ConfirmAsync(Window,
                 "Discard your changes?",
                 "Discard your unsaved changes to \"" + DisplayName + "\" and reload it from disk?",
-                primary: "Reload",
+                okLabel: "Reload",
                 destructive: true);
         }
         if (dirty)
@@ -759,8 +695,8 @@ internal sealed partial class MainWindow
             return false;
         }
         string? chosen = await Dialogs.SaveFileAsync(Window, "Save Markdown File",
-            directory: BaseDir,
-            currentName: _path != null ? Path.GetFileName(_path) : "Untitled.md",
+            folder: BaseDir,
+            name: _path != null ? Path.GetFileName(_path) : "Untitled.md",
             Dialogs.MarkdownFilter());
         if (chosen == null)
         {
@@ -851,41 +787,12 @@ internal sealed partial class MainWindow
         {
             return false;
         }
-        CloseAsync();
+        _ = RequestCloseAsync();
         return true;
     }
 
     /// <summary>Confirms unsaved changes, then closes. True when the window really closed.</summary>
-    public async Task<bool> CloseAsync()
-    {
-        if (!await ConfirmSaveChangesAsync())
-        {
-            return false;
-        }
-        // _closed is set first so queued UI posts, timers and scripts stop acting on a window
-        // being torn down.
-        _closed = true;
-        // State is stored before the editor is disposed, since it reads the editor's scroll
-        // fraction.
-        RememberFileState();
-        AppSettings.Flush();
-        _imageCache.Clear();
-        _renderTimer.Stop();
-        _editor.Dispose();
-        _fileWatcher?.Dispose();
-        _diskTimer?.Stop();
-        // Pull the view out of the hierarchy now, then let GTK release the WebView once this stack has unwound.
-        ((Box)((ToolbarView)_view.GetParent()!).GetParent()!).Remove((Widget)_view);
-        _app.UntrackWindow(this);
-        _app.Quit();   // a no-op while another window is still open
-        GLib.Functions.IdleAdd(0, () =>
-        {
-            _webView.Dispose();
-            return false;
-        });
-        Window.Destroy();
-        return true;
-    }
+    public Task<bool> CloseAsync() => RequestCloseAsync();
 
     // ---- zoom ---------------------------------------------------------------
     private void AdjustZoom(double delta) => SetZoom(Math.Clamp(Math.Round((_zoom + delta) * 10) / 10.0, 0.5, 3));

@@ -204,7 +204,7 @@ internal sealed partial class MainWindow
     /// <summary>The editor's items: separator, and the replace box/Replace/All.</summary>
     private Widget BuildReplaceItems()
     {
-        _replaceItems.Append(Separator.New(Orientation.Vertical));
+        _replaceItems.Append(Gtk.Separator.New(Orientation.Vertical));
         _replaceBox.SetPlaceholderText("Replace with");
         _replaceBox.SetSizeRequest(180, -1);
         _replaceBox.OnActivate += (_, _) => ReplaceOne();
@@ -355,7 +355,7 @@ internal sealed partial class MainWindow
         await RunScriptAsync("window.mdPreparePrint && window.mdPreparePrint()");
         var print = WebKit.PrintOperation.New(_webView);
         print.OnFinished += (_, _) => _ = RunScriptAsync("window.mdFinishPrint && window.mdFinishPrint()");
-        print.OnFailed += (_, e) =>
+        print.OnFailed += (sender, e) =>
             _ = Dialogs.InfoAsync(Window, "Couldn't print", e.Error.Message ?? "");
         if (print.RunDialog(Window) == WebKit.PrintOperationResponse.Cancel)
             await RunScriptAsync("window.mdFinishPrint && window.mdFinishPrint()");
@@ -433,7 +433,7 @@ internal sealed partial class MainWindow
                 "Add your organization's name, logo, colour and footer in Settings ▸ Branding, "
                     + "and they'll appear on the cover and on every page.",
                 [("cancel", "Cancel"), ("anyway", "Export Anyway"), ("setup", "Set Up Branding…")],
-                defaultValue: "setup");
+                suggested: "setup");
             // "Set Up Branding…" opens the settings and stops; only "Export Anyway" goes on, and
             // any other answer cancels.
             if (choice == "setup") SettingsWindow.ShowShared(Window, "branding");
@@ -448,9 +448,7 @@ internal sealed partial class MainWindow
         var brand = new PdfBrand(AppSettings.BrandOrganization, logo, AppSettings.BrandAccent, title,
             AppSettings.BrandFooter, AppSettings.BrandCoverPage,
             AppSettings.BrandHeader, AppSettings.BrandPageNumbers);
-        await RunExportAsync(pdf, async temp =>
-            await PdfRenderer.RenderAsync(brand, await ContentHtmlAsync(),
-                BrandJson(logo), AppSettings.Style == "dark", _ready, RunScriptAsync, temp));
+        await RunExportAsync(pdf, BrandedPrintStep(logo, brand));
     }
 
     private static string BrandJson(string? logo)
@@ -634,7 +632,7 @@ internal sealed partial class MainWindow
         action.OnActivate += (_, e) =>
         {
             // A missing or non-string parameter is ignored.
-            if (e.Parameter?.GetString(out _) is { } value)
+            if (e.Parameter?.GetString(out var _) is { } value)
                 run(value);
         };
         Add(action);

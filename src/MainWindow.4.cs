@@ -73,7 +73,7 @@ internal sealed partial class MainWindow
 
         // Format
         void mr(string name, Action<MarkdownEditing> body, params string[] a) =>
-            Action(name, () => UsingEditor(body), a);
+            Action(name, () => Format(body), a);
         mr("bold", e => e.ToggleInline("**", "bold text"), "<Control>b");
         mr("italic", e => e.ToggleInline("_", "italic text"), "<Control>i");
         mr("strikethrough", e => e.ToggleInline("~~", "text"), "<Control><Shift>x");
@@ -102,9 +102,9 @@ internal sealed partial class MainWindow
         var mode = Gio.SimpleAction.NewStateful("mode", VariantType.New("s"), Variant.NewString("read"));
         mode.OnActivate += (_, e) =>
         {
-            var p = e.Parameter?.GetString(out _);
+            var p = e.Parameter?.GetString(out var _);
             // A missing or unrecognised parameter falls back to reading mode.
-            SetMode(p == "edit" ? ViewMode.Edit : p == "split" ? ViewMode.Split : ViewMode.Read);
+            SetViewMode(p == "edit" ? ViewMode.Edit : p == "split" ? ViewMode.Split : ViewMode.Read);
         };
         Add(mode);
         // Parameterised targets use the "name::value" form that SplitTarget and Item both
@@ -114,7 +114,7 @@ internal sealed partial class MainWindow
         _shortcuts.Add(("<Control>3", "mode::split"));
         // The stored last edit mode is clamped to 1..2 before the cast, so any stale or
         // out-of-range setting still yields one of those two values.
-        Action("toggle-editing", () => SetMode(Editing ? ViewMode.Read : (ViewMode)Math.Clamp(AppSettings.LastEditMode, 1, 2)), "<Control>e");
+        Action("toggle-editing", () => SetViewMode(Editing ? ViewMode.Read : (ViewMode)Math.Clamp(AppSettings.LastEditMode, 1, 2)), "<Control>e");
         Toggle("sidebar", ToggleSidebar, "<Control><Shift>l");
         Toggle("terminal", ToggleTerminal, "<Control>grave");
         Toggle("status-bar", ToggleStatusBar);

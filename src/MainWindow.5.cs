@@ -35,7 +35,7 @@ internal sealed partial class MainWindow
         // Editing and the terminal are left when the edition falls back from Pro.
         if (!Edition.IsPro)
         {
-            if (Editing) SetMode(ViewMode.Read, animated: true);
+            if (Editing) SetViewMode(ViewMode.Read);
             EndTerminalSession();
             HideTerminal();
         }
@@ -468,37 +468,14 @@ internal sealed partial class MainWindow
     private void ShowFileRows()
     {
         if (_folder is not { } root) return;
-        var byDir = new Dictionary<string, (SortedSet<string> Dirs, List<string> Files)>(StringComparer.Ordinal);
-        // A folder's first entry registers it with its parent, up to the root.
-        (SortedSet<string> Dirs, List<string> Files) Entry(string rel)
-        {
-            if (byDir.TryGetValue(rel, out var e)) return e;
-            e = byDir[rel] = ([], []);
-            // Registering a folder registers each of its parents in turn. For example "a/b/x.md"
-            // adds "a/b" under "a" and "a" under "". Only folders that hold Markdown files appear.
-            if (rel.Length > 0) Entry(Path.GetDirectoryName(rel) ?? "").Dirs.Add(rel);
-            return e;
-        }
-        Entry("");
+        var walk = new FileTreeWalk(root);
+        // A folder's first entry registers it with its parent, up to the root; only folders that
+        // hold Markdown files appear.
+        FolderEntry("", ref walk);
         foreach (var file in _folderFiles)
-            Entry(Path.GetDirectoryName(Path.GetRelativePath(root, file)) ?? "").Files.Add(file);
-
-        var rows = new List<FileRow>();
-        void Walk(string rel, int depth)
-        {
-            var (dirs, files) = Entry(rel);
-            // Subfolders come first, sorted ordinally, then files sorted case-insensitively in the
-            // current culture.
-            foreach (var d in dirs)
-            {
-                rows.Add(new FileRow(Path.Combine(root, d), d, depth, false));
-                // Only folders in the expansion set, which holds full paths, list their contents.
-                if (_expandedDirs.Contains(Path.Combine(root, d))) Walk(d, depth + 1);
-            }
-            foreach (var f in files.OrderBy(f => f, StringComparer.CurrentCultureIgnoreCase))
-                rows.Add(new FileRow(f, f, depth, true));
-        }
-        Walk("", 0);
+            FolderEntry(Path.GetDirectoryName(Path.GetRelativePath(root, file)) ?? "", ref walk).Files.Add(file);
+        AddFolderRows("", 0, ref walk);
+        var rows = walk.rows;
 
         _fileRows = rows;
         _fileList.RemoveAll();
@@ -708,6 +685,56 @@ internal sealed partial class MainWindow
 
     /// A template's text filled in, with CRLF line endings read back as LF.
     private static string Fill(string text) => Templates.Fill(text).Replace("\r\n", "\n");
+
+    /// <summary>A new untitled window from a template: "builtin:NAME" or "file:PATH", as the Templates menu names them.</summary>
+    private async void NewFromTemplate(string name)
+    {
+        if (name.StartsWith("builtin:", StringComparison.Ordinal))
+        {
+            foreach (var (title, body) in Templates.BuiltIn)
+                if (title == name["builtin:".Length..]) _app.OpenUntitled(Fill(body));
+            return;
+        }
+        var path = name.StartsWith("file:", StringComparison.Ordinal) ? name["file:".Length..] : name;
+        try
+        {
+            // Read as UTF-8; a byte-order mark, if present, is skipped.
+            _app.OpenUntitled(Fill(File.ReadAllText(path, System.Text.Encoding.UTF8)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await Dialogs.InfoAsync(Window, $"Couldn't open the template \"{Path.GetFileNameWithoutExtension(path)}\".", ex.Message);
+        }
+    }
+
+    /// <summary>Saves the document's text as a template in the Templates folder.</summary>
+    private async Task SaveAsTemplateAsync()
+    {
+        try
+        {
+            // The folder must exist before the dialog opens in it.
+            Directory.CreateDirectory(Templates.Folder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await Dialogs.InfoAsync(Window, "Couldn't create the Templates folder.", ex.Message);
+            return;
+        }
+        var path = await Dialogs.SaveFileAsync(Window, "Save as Template", Templates.Folder,
+            (_path is not null ? Path.GetFileNameWithoutExtension(_path) : "My Template") + ".md",
+            Dialogs.Filter("Markdown template", "*.md"));
+        if (path is null) return;
+        try
+        {
+            // Written as UTF-8 without a byte-order mark.
+            File.WriteAllText(path, SourceText, new System.Text.UTF8Encoding(false));
+            _app.RefreshMenus();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await Dialogs.InfoAsync(Window, $"Couldn't save \"{Path.GetFileName(path)}\".", ex.Message);
+        }
+    }
 
     private async void OpenTemplatesFolder()
     {

@@ -43,11 +43,12 @@ internal sealed partial class MainWindow
 		if (_pendingAnchor is { } anchor)
 		{
 			// Cleared before the await so a second call cannot scroll to the same heading again. A
-			// heading anchor wins over a scroll offset.
+			// heading anchor wins over a scroll offset, which is used only when the heading isn't found.
 			_pendingAnchor = null;
-			await RunScriptAsync("window.mdScrollToHeading && window.mdScrollToHeading(" + JsonSerializer.Serialize(anchor) + ")");
+			if (await ScriptStringAsync("window.mdScrollToHeading && window.mdScrollToHeading(" + JsonSerializer.Serialize(anchor) + ") ? 'ok' : 'no'") == "ok")
+				_pendingScroll = 0;
 		}
-		else if (_pendingScroll > 0)
+		if (_pendingScroll > 0)
 		{
 			await RunScriptAsync(string.Create(CultureInfo.InvariantCulture, $"window.mdScrollTo && window.mdScrollTo({_pendingScroll})"));
 		}
@@ -93,7 +94,7 @@ internal sealed partial class MainWindow
 	private async void SetViewMode(ViewMode mode, bool force = false)
 	{
 		var previous = _mode;
-		if (!force && (previous == mode || (mode != ViewMode.Preview && (IsBundled || !await RequireProAsync()))))
+		if (!force && (previous == mode || (mode != ViewMode.Read && (IsBundled || !await RequireProAsync()))))
 		{
 			UpdateToolbar();
 			return;
@@ -104,7 +105,7 @@ internal sealed partial class MainWindow
 		{
 			fraction = 0;
 		}
-		else if (previous == ViewMode.Preview)
+		else if (previous == ViewMode.Read)
 		{
 			fraction = await PreviewScrollFractionAsync();
 		}
@@ -114,7 +115,7 @@ internal sealed partial class MainWindow
 		}
 
 		_mode = mode;
-		if (mode != ViewMode.Preview && !force)
+		if (mode != ViewMode.Read && !force)
 		{
 			AppSettings.LastEditMode = (int)mode;
 		}
@@ -145,7 +146,7 @@ internal sealed partial class MainWindow
 			_preSplitWidth = null;
 		}
 
-		_editor.Scroller.SetVisible(mode != ViewMode.Preview);
+		_editor.Scroller.SetVisible(mode != ViewMode.Read);
 		_webView.SetVisible(mode != ViewMode.Edit);
 		if (!force)
 		{
@@ -164,7 +165,10 @@ internal sealed partial class MainWindow
 		}
 		UpdateToolbar();
 		RefreshAuthorship();
-		if (mode == ViewMode.Preview)
+		ShowLinkStatus(null);
+		// A table edited before leaving the editor is tidied now.
+		_edit.SelectionChanged();
+		if (mode == ViewMode.Read)
 		{
 			_webView.GrabFocus();
 		}
@@ -177,7 +181,7 @@ internal sealed partial class MainWindow
 		{
 			return;
 		}
-		if (previous == ViewMode.Preview)
+		if (previous == ViewMode.Read)
 		{
 			_editor.ScrollToFraction(fraction);
 			HighlightEditorHeading();

@@ -652,6 +652,14 @@ internal sealed partial class MainWindow
         return parts;
     }
 
+    /// <summary>The state of one walk of the file tree: its root, each folder's entries, and the rows made.</summary>
+    private struct FileTreeWalk(string root)
+    {
+        public readonly string root = root;
+        public readonly Dictionary<string, (SortedSet<string> Dirs, List<string> Files)> byDir = new(StringComparer.Ordinal);
+        public readonly List<FileRow> rows = new();
+    }
+
     /// <summary>The recursive walk, as its own frame.</summary>
     private void AddFolderRows(string rel, int depth, ref FileTreeWalk walk)
     {
@@ -707,12 +715,12 @@ internal sealed partial class MainWindow
                 return;
             }
 
-            SetMode(mode);
+            SetViewMode(mode);
         };
 
         return button;
     }
 
     /// <summary>One heading in the outline.</summary>
-    private sealed record OutlineItem(string Id, int Level, string Text);
+    private sealed partial record OutlineItem(string Id, int Level, string Text);
 }

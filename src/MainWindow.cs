@@ -295,7 +295,7 @@ sealed partial class MainWindow
 
         LayoutSidebar();
         // An untitled window opens in split view. A file opens in preview.
-        SetMode(_path is null ? ViewMode.Split : ViewMode.Preview, animated: true);
+        SetViewMode(_path is null ? ViewMode.Split : ViewMode.Read, force: true);
         WatchFile();
         UpdateSidebarFolder();
         UpdateToolbar();
@@ -343,8 +343,12 @@ sealed partial class MainWindow
         DisposeSidebar();
         EndTerminalSession();
         CancelPendingContent();
+        AppSettings.Flush();
+        _imageCache.Clear();
+        _editor.Dispose();
         // Closed fires last, after watchers, the terminal and pending exports are gone.
         Closed?.Invoke();
+        _app.Quit();   // a no-op while another window is still open
     }
 
     private WebView MakeWebView()

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Adw;
 using Gdk;
 using Gio;
+using Action = System.Action;
 using GObject;
 using Gtk;
 using Pango;

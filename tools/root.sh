@@ -2,8 +2,11 @@
 # Makes (once, cached under /var/cache) a Debian 13 minbase root with the GTK 4 / libadwaita /
 # WebKitGTK 6.0 / GtkSourceView 5 runtime, and runs a command inside it under dbus and Xvfb.
 # The machine's own apt sources are never changed; its .NET is bind-mounted read-only.
-# Usage: sudo tools/root.sh [--setup] COMMAND...   (env: MDR_ROOT, MIRROR, DISPLAY_SIZE)
-# The work tree is bind-mounted at its own path inside the root; mounts are removed at exit.
+# Usage: sudo tools/root.sh [--setup] COMMAND...   (env: MDR_ROOT, MIRROR, DISPLAY_SIZE, MDR_SHARED)
+# The work tree is bind-mounted at its own path inside the root; mounts are removed at exit, once
+# no other process runs inside the root. With MDR_SHARED=1 every call shares one X display (:99)
+# and one session bus, so a program started by one call can be driven by the next (xdotool,
+# import -window root) and a second launch reaches the first.
 set -euo pipefail
 
 R=${MDR_ROOT:-/var/cache/markdown-reader/root}
@@ -12,7 +15,7 @@ MIRROR=${MIRROR:-$(awk '/^URIs:/ {print $2; exit}' /etc/apt/sources.list.d/*.sou
 DOTNET_DIR=$(dirname "$(readlink -f "$(command -v dotnet)")")
 REPO=$(cd "$(dirname "$0")/.." && pwd)
 PKGS="libadwaita-1-0 libgtk-4-1 libgtksourceview-5-0 libwebkitgtk-6.0-4 xvfb xauth dbus dbus-user-session
-  fonts-dejavu-core poppler-utils libicu76 ca-certificates libssl3t64 libstdc++6 zlib1g xdotool imagemagick"
+  adwaita-icon-theme librsvg2-common fonts-dejavu-core poppler-utils libicu76 ca-certificates libssl3t64 libstdc++6 zlib1g xdotool imagemagick"
 STAMP="$R/.mdr-packages"
 
 in_root() {
@@ -34,7 +37,12 @@ mount_all() {
   ln -sf /usr/share/dotnet/dotnet "$R/usr/bin/dotnet"
   mountpoint -q "$R$REPO" || mount --bind "$REPO" "$R$REPO"
 }
+others() {   # another process still runs inside the root
+  for p in /proc/[0-9]*; do [ "$(readlink "$p/root" 2>/dev/null)" = "$R" ] && return 0; done
+  return 1
+}
 umount_all() {
+  others && return 0
   for _ in 1 2 3 4 5; do mountpoint -q "$R" || return 0; umount -R "$R" 2>/dev/null && return 0; sleep 1; done
   umount -R -l "$R" || true
 }
@@ -58,4 +66,17 @@ fi
 trap umount_all EXIT
 mount_all
 cmd=$(printf '%q ' "$@")
+if [ "${MDR_SHARED:-}" = 1 ]; then
+  if ! [ -S "$R/tmp/.X11-unix/X99" ]; then
+    in_root sh -c "Xvfb :99 -screen 0 ${DISPLAY_SIZE:-1280x800x24} -nolisten tcp >/tmp/xvfb.log 2>&1 &"
+    for _ in $(seq 50); do [ -S "$R/tmp/.X11-unix/X99" ] && break; sleep 0.1; done
+  fi
+  if ! [ -S "$R/tmp/mdr-bus" ]; then
+    in_root sh -c "dbus-daemon --session --address=unix:path=/tmp/mdr-bus --fork --nopidfile >/dev/null 2>&1"
+    for _ in $(seq 50); do [ -S "$R/tmp/mdr-bus" ] && break; sleep 0.1; done
+  fi
+  MDR_ENV="DISPLAY=:99 DBUS_SESSION_BUS_ADDRESS=unix:path=/tmp/mdr-bus ${MDR_ENV:-}" \
+    in_root sh -c "cd $(printf %q "$REPO") && $cmd"
+  exit
+fi
 in_root dbus-run-session -- xvfb-run -a -s "-screen 0 ${DISPLAY_SIZE:-1280x800x24}" sh -c "cd $(printf %q "$REPO") && $cmd"
