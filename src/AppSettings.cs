@@ -316,7 +316,7 @@ internal static class AppSettings
     /// platform's ApplicationData folder.
     /// </summary>
     public static string AppDataFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         OperatingSystem.IsWindows() ? "Markdown Reader" : "markdown-reader");
 
     public static string? BrandLogoPath

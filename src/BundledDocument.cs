@@ -33,7 +33,7 @@ internal sealed class BundledDocument
     public string WindowTitle => _title();
 
     private static string Folder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Markdown Reader");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Markdown Reader");
 
     public string FilePath => Path.Combine(Folder, Name + ".md");
 

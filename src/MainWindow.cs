@@ -312,7 +312,8 @@ sealed partial class MainWindow
         AppSettings.Changed += OnSettingsChanged;
         Edition.Changed += OnEditionChanged;
         Adw.StyleManager.GetDefault().OnNotify += OnStyleChanged;
-        Window.OnDestroy += (_, _) => Cleanup();
+        // The window is unrealized as it is destroyed; the binding does not deliver "destroy" itself.
+        Window.OnUnrealize += (_, _) => Cleanup();
         RenderDocument();
     }
 

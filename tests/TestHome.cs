@@ -15,6 +15,9 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, ".local/share"));
         Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Folder, ".cache"));
+        // Nothing here reaches the licence service or the update feed unless a test points them at its stand-in.
+        Environment.SetEnvironmentVariable("MDR_LICENSE_API", "http://127.0.0.1:9/");
+        Environment.SetEnvironmentVariable("MDR_UPDATE_FEED", "http://127.0.0.1:9/feed.json");
     }
 
     /// <summary>A new empty folder under the test home.</summary>

@@ -9,6 +9,7 @@
   var find = { query: '', marks: [], current: -1 };
   var authorship = null;
   var activeHeading = null;
+  var taskOf = new WeakMap();  // each task box's source lines and its index among their tasks
 
   function post(m) {
     try { window.webkit.messageHandlers.mdr.postMessage(m); } catch (e) { /* no native side */ }
@@ -109,7 +110,7 @@
     var current = null;
     Array.prototype.slice.call(content.childNodes).forEach(function (n) {
       if (n.nodeType === 8 && /^md-block:\d+$/.test(n.data)) { current = ranges[+n.data.slice(9)]; n.remove(); return; }
-      if (n.nodeType === 1 && current) { n.dataset.lines = current.start + '-' + current.end; blocks.push({ el: n, start: current.start, end: current.end }); }
+      if (n.nodeType === 1 && current) blocks.push({ el: n, start: current.start, end: current.end });
     });
 
     var used = {};
@@ -120,7 +121,7 @@
     content.querySelectorAll('input[type=checkbox]').forEach(function (box, i) {
       var r = tasks[i];
       if (!r) return;
-      box.dataset.task = (r.start + offset) + ',' + (r.end + offset) + ',' + r.index;
+      taskOf.set(box, { start: r.start + offset, end: r.end + offset, index: r.index });
       if (opts.tasks) box.removeAttribute('disabled');
     });
     clean = content.innerHTML;
@@ -350,10 +351,9 @@
   // ---- clicks and hovers --------------------------------------------------------------------
 
   content.addEventListener('click', function (e) {
-    var box = e.target.closest && e.target.closest('input[type=checkbox][data-task]');
-    if (box) {
-      var r = box.dataset.task.split(',').map(Number);
-      post({ type: 'toggleTask', start: r[0], end: r[1], index: r[2], checked: box.checked });
+    var r = e.target.matches && e.target.matches('input[type=checkbox]') ? taskOf.get(e.target) : null;
+    if (r) {
+      post({ type: 'toggleTask', start: r.start, end: r.end, index: r.index, checked: e.target.checked });
       return;
     }
     var copy = e.target.closest && e.target.closest('.md-copy-section');

@@ -1,0 +1,66 @@
+using System.Reflection;
+
+namespace MarkdownReader.Tests;
+
+/// <summary>
+/// The program's App, registered once on the GTK thread as Program.Main starts it (without
+/// entering its own main loop, which the test thread runs), and reflection into MainWindow's
+/// private state where a test has to look at what the window holds.
+/// </summary>
+internal static class TestApp
+{
+    private static App? _app;
+
+    /// <summary>The registered App; call on the GTK thread.</summary>
+    public static App App
+    {
+        get
+        {
+            if (_app is null)
+            {
+                _app = new App();
+                _app.GtkApp.Register(null);
+            }
+            return _app;
+        }
+    }
+
+    /// <summary>Opens <paramref name="path"/> as the command line does, and waits for its page.</summary>
+    public static async Task<MainWindow> OpenAsync(string? path)
+    {
+        var before = App.Windows.Count;
+        if (path is null) App.OpenWindow(null);
+        else App.GtkApp.Open([Gio.FileHelper.NewForPath(path)], 1, "");
+        await Gui.Until(() => App.Windows.Count > before);
+        var window = App.Windows[^1];
+        await Gui.Until(() => Get<bool>(window, "_pageLoaded"));
+        return window;
+    }
+
+    /// <summary>Closes every window without asking about changes.</summary>
+    public static async Task CloseAllAsync()
+    {
+        foreach (var w in App.Windows.ToList())
+        {
+            Set(w, "_closeConfirmed", true);
+            w.Window.Close();
+        }
+        await Gui.Until(() => App.Windows.Count == 0);
+    }
+
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public static T Get<T>(object o, string name) =>
+        (T)(o.GetType().GetField(name, Any)?.GetValue(o) ?? o.GetType().GetProperty(name, Any)!.GetValue(o))!;
+
+    public static void Set(object o, string name, object? value) => o.GetType().GetField(name, Any)!.SetValue(o, value);
+
+    public static object? Call(object o, string name, params object?[] args) =>
+        o.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
+
+    public static async Task<T> CallAsync<T>(object o, string name, params object?[] args) => await (Task<T>)Call(o, name, args)!;
+
+    /// <summary>Runs a script in the window's preview and returns its value as JSON.</summary>
+    public static async Task<string> PageAsync(MainWindow w, string script) =>
+        (await Get<WebKit.WebView>(w, "_webView").EvaluateJavascriptAsync(script)).ToJson(0) ?? "null";
+}
