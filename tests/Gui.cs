@@ -48,10 +48,13 @@ internal static class Gui
     public static Task Wait(int ms) => Task.Delay(ms);
 
     /// <summary>Waits on the GTK thread until <paramref name="condition"/> holds.</summary>
-    public static async Task Until(Func<bool> condition, int seconds = 20)
+    public static Task Until(Func<bool> condition, int seconds = 20) => Until(() => Task.FromResult(condition()), seconds);
+
+    /// <summary>Waits on the GTK thread until the awaited <paramref name="condition"/> holds.</summary>
+    public static async Task Until(Func<Task<bool>> condition, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!await condition())
         {
             if (DateTime.UtcNow > end) throw new TimeoutException("The condition did not come true in time.");
             await Task.Delay(20);

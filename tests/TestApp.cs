@@ -37,6 +37,20 @@ internal static class TestApp
         return window;
     }
 
+    /// <summary>Pro through a fresh 14-day trial (or, with <paramref name="pro"/> false, no trial at all).</summary>
+    public static void Trial(bool pro = true)
+    {
+        Xdg.PrepareFolders();
+        foreach (var f in new[] { Path.Combine(Xdg.ConfigFolder, "trial"), Path.Combine(Xdg.DataFolder, "trial") }) File.Delete(f);
+        Edition.RefreshTrial();
+        if (pro) Edition.StartTrial();
+        Edition.NotifyChanged();
+    }
+
+    /// <summary>Runs one of the window's actions (a menu item or shortcut).</summary>
+    public static void Act(MainWindow w, string action, string? parameter = null) =>
+        Get<Dictionary<string, Gio.SimpleAction>>(w, "_actions")[action].Activate(parameter is null ? null : GLib.Variant.NewString(parameter));
+
     /// <summary>Closes every window without asking about changes.</summary>
     public static async Task CloseAllAsync()
     {
