@@ -51,12 +51,40 @@ internal static class TestApp
     public static void Act(MainWindow w, string action, string? parameter = null) =>
         Get<Dictionary<string, Gio.SimpleAction>>(w, "_actions")[action].Activate(parameter is null ? null : GLib.Variant.NewString(parameter));
 
+    /// <summary>Answers the next file dialog (the one GTK shows without a desktop portal) with <paramref name="path"/>.</summary>
+    public static async Task AnswerFileDialogAsync(string path)
+    {
+        Gtk.FileChooserDialog? dialog = null;
+        await Gui.Until(() => (dialog = Toplevels().OfType<Gtk.FileChooserDialog>().FirstOrDefault(d => d.GetVisible())) is not null);
+        // The chooser sets itself up after it shows; the answer goes in once it has.
+        await Gui.Until(() => dialog!.GetCurrentFolder() is not null);
+        dialog!.SetCurrentName(path);
+        await Gui.Until(() => dialog.GetFile()?.GetPath() == path);
+        dialog.Response((int)Gtk.ResponseType.Accept);
+    }
+
+    /// <summary>The open toplevel windows.</summary>
+    public static IEnumerable<Gtk.Window> Toplevels()
+    {
+        var list = Gtk.Window.GetToplevels();
+        for (uint i = 0; i < list.GetNItems(); i++)
+            if (list.GetObject(i) is Gtk.Window w) yield return w;
+    }
+
+    /// <summary>The Adw dialog a window shows, once it shows one.</summary>
+    public static async Task<Adw.AlertDialog> DialogAsync(MainWindow w)
+    {
+        await Gui.Until(() => w.Window.GetVisibleDialog() is Adw.AlertDialog);
+        return (Adw.AlertDialog)w.Window.GetVisibleDialog()!;
+    }
+
     /// <summary>Closes every window without asking about changes.</summary>
     public static async Task CloseAllAsync()
     {
         foreach (var w in App.Windows.ToList())
         {
             Set(w, "_closeConfirmed", true);
+            (w.Window.GetVisibleDialog() as Adw.Dialog)?.ForceClose();
             w.Window.Close();
         }
         await Gui.Until(() => App.Windows.Count == 0);
