@@ -58,8 +58,14 @@ internal static class TestApp
         await Gui.Until(() => (dialog = Toplevels().OfType<Gtk.FileChooserDialog>().FirstOrDefault(d => d.GetVisible())) is not null);
         // The chooser sets itself up after it shows; the answer goes in once it has.
         await Gui.Until(() => dialog!.GetCurrentFolder() is not null);
-        dialog!.SetCurrentName(path);
-        await Gui.Until(() => dialog.GetFile()?.GetPath() == path);
+        if (dialog!.GetAction() == Gtk.FileChooserAction.Save) dialog.SetCurrentName(path);
+        await Gui.Until(() =>
+        {
+            if (dialog.GetFile()?.GetPath() == path) return true;
+            if (dialog.GetAction() == Gtk.FileChooserAction.Open) dialog.SetFile(Gio.FileHelper.NewForPath(path));
+            else if (dialog.GetAction() == Gtk.FileChooserAction.SelectFolder) dialog.SetCurrentFolder(Gio.FileHelper.NewForPath(path));
+            return false;
+        });
         dialog.Response((int)Gtk.ResponseType.Accept);
     }
 
@@ -76,6 +82,21 @@ internal static class TestApp
     {
         await Gui.Until(() => w.Window.GetVisibleDialog() is Adw.AlertDialog);
         return (Adw.AlertDialog)w.Window.GetVisibleDialog()!;
+    }
+
+    /// <summary>Clicks the button labelled <paramref name="label"/> inside <paramref name="root"/>, as a user would.</summary>
+    public static async Task ClickAsync(Gtk.Widget root, string label)
+    {
+        Gtk.Button? Find(Gtk.Widget w)
+        {
+            if (w is Gtk.Button b && b.GetMapped() && (b.GetLabel() == label || b.GetChild() is Gtk.Label l && l.GetLabel() == label)) return b;
+            for (var c = w.GetFirstChild(); c is not null; c = c.GetNextSibling())
+                if (Find(c) is { } found) return found;
+            return null;
+        }
+        Gtk.Button? button = null;
+        await Gui.Until(() => (button = Find(root)) is not null);
+        button!.Activate();
     }
 
     /// <summary>Closes every window without asking about changes.</summary>
