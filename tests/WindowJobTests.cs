@@ -299,4 +299,26 @@ public class WindowJobTests
             Assert.Equal("# A\n", File.ReadAllText(a));
         });
     }
+
+    [Fact]
+    public void TheSessionComesBackAtTheNextStart()
+    {
+        var a = Write(TestHome.NewFolder(), "kept.md", "# Kept\n");
+        AppSettings.ReopenDocuments = true;
+        AppSettings.SetSessionFiles([a]);
+        AppSettings.ClearRecent();
+        var settings = Path.Combine(AppSettings.AppDataFolder, "settings.json");
+        // The next start is a program of its own, on a session bus of its own.
+        using var next = Process.Start("dbus-run-session", ["--", "dotnet", typeof(App).Assembly.Location])!;
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!File.ReadAllText(settings).Contains(System.Text.Json.JsonSerializer.Serialize(a)) || !File.ReadAllText(settings).Contains("\"RecentFiles\": [\n    " + System.Text.Json.JsonSerializer.Serialize(a)))
+            {
+                Assert.True(DateTime.UtcNow < deadline, "The session's document was not reopened.");
+                Thread.Sleep(200);
+            }
+        }
+        finally { next.Kill(entireProcessTree: true); }
+    }
 }

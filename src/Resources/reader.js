@@ -139,7 +139,9 @@
 
   window.mdOutline = function () {
     return Array.prototype.map.call(content.querySelectorAll('h1,h2,h3,h4,h5,h6'), function (h) {
-      return { id: h.id, level: +h.tagName.charAt(1), text: h.textContent.replace('⧉', '').trim() };
+      var copy = h.cloneNode(true);
+      copy.querySelectorAll('.md-copy-section').forEach(function (b) { b.remove(); });
+      return { id: h.id, level: +h.tagName.charAt(1), text: copy.textContent.trim() };
     });
   };
 
@@ -379,7 +381,7 @@
       var b = document.createElement('button');
       b.className = 'md-copy-section';
       b.title = 'Copy this section';
-      b.textContent = '⧉';
+      b.textContent = 'Copy';
       h.appendChild(b);
     }
     var a = e.target.closest && e.target.closest('a[href]');
