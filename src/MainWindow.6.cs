@@ -161,6 +161,8 @@ sealed partial class MainWindow
             if (total > 0)
                 _termPaned.SetPosition(total -
                     (int)Math.Round(total * Math.Clamp(AppSettings.TerminalFraction, 0.1, 0.9)));
+            // The paned keeps a panel revealed in the same frame hidden until it lays out again.
+            GLib.Functions.IdleAdd(200, () => { _termPaned.QueueResize(); return false; });
         }
         else if (!_termRevealer.GetRevealChild())
         {
