@@ -48,19 +48,10 @@ public class LicensingTests
         Edition.RefreshTrial();
     }
 
-    static int ClosedPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task ActivationIsRefusedByTheServiceAndUnavailableWhenNothingAnswers()
     {
-        var prefix = $"http://127.0.0.1:{ClosedPort()}/v1/licenses/";
+        var prefix = $"http://127.0.0.1:{TestHome.FreePort()}/v1/licenses/";
         using (Stubs.LicenseServer.Start(prefix))
         {
             Environment.SetEnvironmentVariable("MDR_LICENSE_API", prefix);
@@ -70,7 +61,7 @@ public class LicensingTests
             Assert.False(Edition.IsLicensed);
         }
 
-        Environment.SetEnvironmentVariable("MDR_LICENSE_API", $"http://127.0.0.1:{ClosedPort()}/");
+        Environment.SetEnvironmentVariable("MDR_LICENSE_API", $"http://127.0.0.1:{TestHome.FreePort()}/");
         Assert.IsType<LicenseResult.Unavailable>(await Edition.ActivateAsync("38b1460a-5104-4067-a91d-77b872934d51", CancellationToken.None));
         // An empty key is refused before any request: nothing answers here, yet the answer is Invalid.
         Assert.Equal(new LicenseResult.Invalid("Enter your license key."), await Edition.ActivateAsync(" \t ", CancellationToken.None));

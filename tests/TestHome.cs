@@ -20,6 +20,16 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("MDR_UPDATE_FEED", "http://127.0.0.1:9/feed.json");
     }
 
+    /// <summary>A loopback port nothing listens on (until a test starts a stand-in there).</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     /// <summary>A new empty folder under the test home.</summary>
     public static string NewFolder()
     {

@@ -9,15 +9,6 @@ public class UpdaterTests
     static string Feed(string version) =>
         "{\"version\": \"" + version + "\", \"notes\": \"Faster.\", \"linux\": {\"deb-amd64\": \"https://example.org/a.deb\", \"deb-arm64\": \"https://example.org/b.deb\", \"aur\": \"markdown-reader\"}}";
 
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public void TheFeedIsReadIntoTheReleaseAndADamagedOneRefused()
     {
@@ -39,7 +30,7 @@ public class UpdaterTests
     public void ChecksAnswerNewerSameSkippedAndFailedFromTheServedFeed()
     {
         var folder = TestHome.NewFolder();
-        var prefix = $"http://127.0.0.1:{FreePort()}/";
+        var prefix = $"http://127.0.0.1:{TestHome.FreePort()}/";
         Environment.SetEnvironmentVariable("MDR_UPDATE_FEED", prefix + "feed.json");
         using var server = Stubs.UpdateFeedServer.Start(prefix, folder);
         AppSettings.SkippedUpdateVersion = "";

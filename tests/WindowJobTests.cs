@@ -235,8 +235,9 @@ public class WindowJobTests
 
             // The licence window: a key the service refuses is reported, and nothing unlocks.
             TestApp.Trial(pro: false);
-            using var server = Stubs.LicenseServer.Start("http://127.0.0.1:18787/");
-            Environment.SetEnvironmentVariable("MDR_LICENSE_API", "http://127.0.0.1:18787/");
+            var api = $"http://127.0.0.1:{TestHome.FreePort()}/";
+            using var server = Stubs.LicenseServer.Start(api);
+            Environment.SetEnvironmentVariable("MDR_LICENSE_API", api);
             TestApp.Act(w, "license");
             Adw.Window? license = null;
             await Gui.Until(() => (license = TestApp.Toplevels().OfType<Adw.Window>().FirstOrDefault(x => x.GetVisible())) is not null);
