@@ -35,7 +35,9 @@ mount_all() {
     mount --bind "$DOTNET_DIR" "$R/usr/share/dotnet"; mount -o remount,bind,ro "$R/usr/share/dotnet"
   fi
   ln -sf /usr/share/dotnet/dotnet "$R/usr/bin/dotnet"
-  mountpoint -q "$R$REPO" || mount --bind "$REPO" "$R$REPO"
+  # Bound afresh each time: a mount left from a work tree since removed would point nowhere.
+  mountpoint -q "$R$REPO" && umount -l "$R$REPO"
+  mount --bind "$REPO" "$R$REPO"
 }
 others() {   # another process still runs inside the root
   for p in /proc/[0-9]*; do [ "$(readlink "$p/root" 2>/dev/null)" = "$R" ] && return 0; done
