@@ -86,12 +86,10 @@ internal sealed class SourceEditor : IDisposable
         Buffer.OnRedo += (_, _) => _undoOrRedo = true;
         TextBuffer.UndoSignal.Connect(Buffer, (_, _) => _undoOrRedo = false, true);
         TextBuffer.RedoSignal.Connect(Buffer, (_, _) => _undoOrRedo = false, true);
-        // Reported before the buffer changes, while the offsets still describe the old text.
-        Buffer.OnInsertText += (_, e) =>
-        {
-            var at = IndexOf(e.Location);
-            Edited?.Invoke(at, e.Text.Length, true, _undoOrRedo);
-        };
+        // An insertion is reported once the text is in (the location then follows it); a deletion
+        // before it happens, while its range still describes the old text.
+        TextBuffer.InsertTextSignal.Connect(Buffer, (_, e) =>
+            Edited?.Invoke(IndexOf(e.Location) - e.Text.Length, e.Text.Length, true, _undoOrRedo), true);
         Buffer.OnDeleteRange += (_, e) =>
         {
             var start = IndexOf(e.Start);
