@@ -35,9 +35,12 @@ mount_all() {
     mount --bind "$DOTNET_DIR" "$R/usr/share/dotnet"; mount -o remount,bind,ro "$R/usr/share/dotnet"
   fi
   ln -sf /usr/share/dotnet/dotnet "$R/usr/bin/dotnet"
-  # Bound afresh each time: a mount left from a work tree since removed would point nowhere.
-  mountpoint -q "$R$REPO" && umount -l "$R$REPO"
-  mount --bind "$REPO" "$R$REPO"
+  # Bound once; bound again only when the mount no longer shows the work tree (a mount left from a
+  # work tree since removed), so a program started by an earlier call keeps its working folder.
+  if ! mountpoint -q "$R$REPO" || [ "$(stat -c %d:%i "$REPO")" != "$(stat -c %d:%i "$R$REPO" 2>/dev/null)" ]; then
+    mountpoint -q "$R$REPO" && umount -l "$R$REPO"
+    mount --bind "$REPO" "$R$REPO"
+  fi
 }
 others() {   # another process still runs inside the root
   for p in /proc/[0-9]*; do [ "$(readlink "$p/root" 2>/dev/null)" = "$R" ] && return 0; done
