@@ -20,7 +20,7 @@ public class TerminalTests
             await Gui.Until(() => TestApp.Get<PtySession?>(w, "_termSession") is not null);
             var term = TestApp.Get<WebKit.WebView>(w, "_termView");
             async Task<string> Screen() => (await term.EvaluateJavascriptAsync(
-                "(function(){var b=term.buffer.active,s='';for(var i=0;i<b.length;i++)s+=b.getLine(i).translateToString(true)+'\\n';return s;})()")).ToString() ?? "";
+                "(function(){var b=term.buffer.active,s='';for(var i=0;i<b.length;i++){var l=b.getLine(i);s+=(l.isWrapped?'':'\\n')+l.translateToString(true);}return s;})()")).ToString() ?? "";
             TestApp.Get<PtySession>(w, "_termSession").Write(Encoding.UTF8.GetBytes("printf '\\033]0;busy\\007'; echo \"here: $(pwd)\"\n"));
             await Gui.Until(async () => (await Screen()).Contains("here: " + folder));
             await Gui.Until(() => TestApp.Get<Gtk.Label>(w, "_termTitleLabel").GetLabel() == "busy");
