@@ -87,9 +87,10 @@ internal sealed partial class MainWindow
             // Level 0 is the paragraph action; levels 1 to 4 map to heading-1 to heading-4.
             mr(lvl == 0 ? "paragraph" : $"heading-{lvl}", e => e.SetHeading(l));
         }
-        mr("bulleted-list", e => e.ToggleLineStyle(LineStyle.Bullet), "<Control><Shift>8");
-        mr("numbered-list", e => e.ToggleLineStyle(LineStyle.Numbered), "<Control><Shift>7");
-        mr("task-list", e => e.ToggleLineStyle(LineStyle.Task), "<Control><Shift>9");
+        // With Shift held the key arrives as the shifted symbol, which is what GTK matches.
+        mr("bulleted-list", e => e.ToggleLineStyle(LineStyle.Bullet), "<Control><Shift>8", "<Control>asterisk");
+        mr("numbered-list", e => e.ToggleLineStyle(LineStyle.Numbered), "<Control><Shift>7", "<Control>ampersand");
+        mr("task-list", e => e.ToggleLineStyle(LineStyle.Task), "<Control><Shift>9", "<Control>parenleft");
         mr("quote", e => e.ToggleLineStyle(LineStyle.Quote));
         mr("code-block", e => e.InsertCodeBlock());
         mr("rule", e => e.InsertRule());
@@ -183,6 +184,7 @@ internal sealed partial class MainWindow
     private void EditCommand(string command)
     {
         var focus = Window.GetFocus();
+        if (focus is not null && IsInside(focus, _menuBar)) focus = _paneFocus;
         // The editor branch applies only while editing. With the editor focused in reading mode,
         // the command falls through to the later checks.
         if (focus is not null && IsInside(focus, _editor.View) && Editing)

@@ -195,6 +195,9 @@ internal sealed partial class MainWindow
         ((Gtk.Widget)_sidebar).SetSizeRequest(MinSidebarWidth, -1);
         if (!_sidebarRevealer.GetChildRevealed()) ((Gtk.Widget)_sidebarRevealer).SetVisible(false);
         _outer.SetPosition(SidebarWidth);
+        // The paned keeps a sidebar revealed in the same frame empty until it lays out again.
+        if (_sidebarRevealer.GetChildRevealed())
+            GLib.Functions.IdleAdd(200, () => { _outer.QueueResize(); return false; });
         _sidebarSliding = false;
     }
 

@@ -126,12 +126,8 @@ sealed partial class MainWindow
         // Not awaited; the lookup finishes in the background.
         DetectAgentsAsync(false); // looks for agents the first time the terminal opens
         // If the page isn't ready yet, its termReady message starts the session and gives it
-        // focus.
-        if (_termReady)
-        {
-            StartTerminalSession();
-            FocusTerminal();
-        }
+        // focus; otherwise TerminalSlid focuses it once the panel is shown.
+        if (_termReady) StartTerminalSession();
     }
 
     private void HideTerminal()
@@ -161,8 +157,9 @@ sealed partial class MainWindow
             if (total > 0)
                 _termPaned.SetPosition(total -
                     (int)Math.Round(total * Math.Clamp(AppSettings.TerminalFraction, 0.1, 0.9)));
-            // The paned keeps a panel revealed in the same frame hidden until it lays out again.
-            GLib.Functions.IdleAdd(200, () => { _termPaned.QueueResize(); return false; });
+            // The paned keeps a panel revealed in the same frame hidden until it lays out again;
+            // only then can the terminal take the keyboard.
+            GLib.Functions.IdleAdd(200, () => { _termPaned.QueueResize(); if (_termReady) FocusTerminal(); return false; });
         }
         else if (!_termRevealer.GetRevealChild())
         {

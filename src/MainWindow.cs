@@ -228,6 +228,8 @@ sealed partial class MainWindow
     private readonly Label _editLabel = Label.New("Edit");
     private readonly Box _formatGroup = Box.New(Orientation.Horizontal, 2);
     private bool _syncingToolbar;
+    private readonly PopoverMenuBar _menuBar;
+    private Widget? _paneFocus;
 
     public MainWindow(App app, string? path, string? initialText = null, BundledDocument? bundled = null)
     {
@@ -252,7 +254,8 @@ sealed partial class MainWindow
         BuildTerminal();
 
         var header = Adw.HeaderBar.New();
-        header.PackStart(PopoverMenuBar.NewFromModel(BuildMenu()));
+        _menuBar = PopoverMenuBar.NewFromModel(BuildMenu());
+        header.PackStart(_menuBar);
         header.SetTitleWidget(_title);
 
         _split.SetStartChild(_editor.Scroller);
@@ -308,6 +311,9 @@ sealed partial class MainWindow
             {
                 RefreshDynamicMenus();
             }
+            // An open menu takes the focus; Edit commands chosen from it go to the pane that had it.
+            else if (e.Pspec.GetName() == "focus-widget" && Window.GetFocus() is { } focus && !IsInside(focus, _menuBar))
+                _paneFocus = focus;
         };
         AppSettings.Changed += OnSettingsChanged;
         Edition.Changed += OnEditionChanged;

@@ -162,6 +162,8 @@ public class WindowJobTests
             TestApp.Call(w, "ReplaceAll");
             Assert.Equal("dog and dog\n", editor.Text);
             editor.View.GrabFocus();
+            // Chosen from the menu bar, which takes the focus as its menu opens.
+            TestApp.Get<Gtk.PopoverMenuBar>(w, "_menuBar").GetFirstChild()!.GrabFocus();
             TestApp.Act(w, "undo");
             Assert.Equal("cat and cat\n", editor.Text);
             TestApp.Act(w, "redo");
@@ -215,9 +217,11 @@ public class WindowJobTests
         {
             TestApp.Trial();
             var w = await TestApp.OpenAsync(path);
-            var sidebar = TestApp.Get<bool>(w, "SidebarShown");
+            Assert.False(TestApp.Get<bool>(w, "SidebarShown"));
             TestApp.Act(w, "sidebar");
-            Assert.NotEqual(sidebar, TestApp.Get<bool>(w, "SidebarShown"));
+            Assert.True(TestApp.Get<bool>(w, "SidebarShown"));
+            // Its content is laid out once the slide ends.
+            await Gui.Until(() => TestApp.Get<Gtk.Box>(w, "_sidebar").GetMapped());
             var status = AppSettings.ShowStatusBar;
             TestApp.Act(w, "status-bar");
             Assert.NotEqual(status, AppSettings.ShowStatusBar);
