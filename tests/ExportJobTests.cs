@@ -88,6 +88,12 @@ public class ExportJobTests
             Assert.Contains("Pens", body);
             Assert.Contains("let x = 1;", body);
             Assert.Equal("Quarterly Notes", docx.PackageProperties.Title);
+            // The picture is embedded: a drawing refers to an image part holding the PNG's bytes.
+            var image = docx.MainDocumentPart.ImageParts.Single();
+            using var bytes = new MemoryStream();
+            image.GetStream().CopyTo(bytes);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "chart.png")), bytes.ToArray());
+            Assert.Equal(docx.MainDocumentPart.GetIdOfPart(image), docx.MainDocumentPart.Document.Body!.Descendants<DocumentFormat.OpenXml.Drawing.Blip>().Single().Embed!.Value);
             await TestApp.CloseAllAsync();
         }, 120);
     }

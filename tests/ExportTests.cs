@@ -83,10 +83,14 @@ public class ExportTests
     }
 
     [Fact]
-    public async Task WordExportWritesHeadingsListsTablesCodeAndImageLinks()
+    public async Task WordExportWritesHeadingsListsTablesCodeImageLinksAndPictures()
     {
         var path = Path.Combine(TestHome.NewFolder(), "doc.docx");
-        await WordExport.WriteAsync("""
+        // A PNG header of 1248×624 px, wider than the text, and a JPEG whose frame header follows another segment.
+        var wide = Png.ToArray();
+        (wide[18], wide[19], wide[22], wide[23]) = (0x04, 0xE0, 0x02, 0x70);
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x04, 0x00, 0x00, 0xFF, 0xC0, 0x00, 0x0B, 0x08, 0x00, 0x03, 0x00, 0x05, 0x01, 0x01, 0x11, 0x00, 0xFF, 0xD9];
+        await WordExport.WriteAsync($"""
             <h1 id="t">Title</h1><p>Some <strong>bold</strong> and <a href="https://example.org/x">a link</a>.</p>
             <ul><li>one</li><li>two<ol><li>nested</li></ol></li></ul>
             <table><thead><tr><th>Name</th><th>Qty</th></tr></thead><tbody><tr><td>Pens</td><td>3</td></tr></tbody></table>
@@ -95,6 +99,7 @@ public class ExportTests
             </code></pre>
             <blockquote><p>Quoted</p></blockquote>
             <p><img src="file:///home/u/pics/chart.png" alt="Chart"></p>
+            <p><img src="data:image/png;base64,{Convert.ToBase64String(wide)}" alt="Wide"><img src="data:image/jpeg;base64,{Convert.ToBase64String(jpeg)}" alt="Photo"></p>
             """, "Doc title", path);
 
         using var doc = WordprocessingDocument.Open(path, false);
@@ -117,5 +122,11 @@ public class ExportTests
         var links = body.Descendants<Hyperlink>().Select(h => (h.InnerText, doc.MainDocumentPart.HyperlinkRelationships.Single(r => r.Id == h.Id).Uri.ToString())).ToList();
         Assert.Contains(("a link", "https://example.org/x"), links);
         Assert.Contains(("[Chart]", "file:///home/u/pics/chart.png"), links);
+
+        // Data images are embedded at their pixel size (9525 EMU a pixel), capped to the 6.5-inch text width.
+        var pictures = body.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline>()
+            .Select(i => (i.DocProperties!.Description!.Value, i.Extent!.Cx!.Value, i.Extent.Cy!.Value)).ToList();
+        Assert.Equal([("Wide", 5943600L, 2971800L), ("Photo", 5 * 9525L, 3 * 9525L)], pictures);
+        Assert.Equal(2, doc.MainDocumentPart.ImageParts.Count());
     }
 }

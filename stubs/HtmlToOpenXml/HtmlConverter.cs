@@ -1,12 +1,16 @@
 // STAND-IN for the unserved HtmlToOpenXml.dll package: a small HTML to WordprocessingML converter
 // with just the members the program calls, on AngleSharp and DocumentFormat.OpenXml. It writes
 // headings, paragraphs, bold/italic/strike/code/links, lists, block quotes, code blocks (as a
-// one-cell table when RenderPreAsTable is set), tables, rules and images as external links.
+// one-cell table when RenderPreAsTable is set), tables, rules and images: a data: image (PNG, JPEG,
+// GIF) is embedded as an inline picture whatever the mode, an image with an address is linked.
 using AngleSharp.Dom;
 using AngleSharp.Html.Parser;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 
 namespace HtmlToOpenXml;
 
@@ -15,6 +19,9 @@ public enum ImageProcessingMode { Embed, LinkExternal }
 public sealed class HtmlConverter(MainDocumentPart mainPart)
 {
     private const string Mono = "Consolas";
+    private const long EmuPerPixel = 9525;                 // at 96 dpi
+    private const long TextWidthEmu = 9360L * 635;         // Word's default page: Letter, 1-inch margins
+    private uint _pictures;
 
     public ImageProcessingMode ImageProcessing { get; set; } = ImageProcessingMode.Embed;
 
@@ -120,7 +127,7 @@ public sealed class HtmlConverter(MainDocumentPart mainPart)
         var runs = nodes.SelectMany(n => Inline(n, format)).ToList();
         if (runs.Count == 0) return null;
         // A paragraph of nothing but whitespace between blocks is dropped.
-        if (runs.All(r => r is Run run && run.InnerText.Trim().Length == 0 && !run.Elements<Break>().Any())) return null;
+        if (runs.All(r => r is Run run && run.InnerText.Trim().Length == 0 && !run.Elements().Any(x => x is Break or Drawing))) return null;
         var paragraph = new Paragraph(new ParagraphProperties());
         if (indent > 0) paragraph.ParagraphProperties!.Indentation = new Indentation { Left = Twips(indent) };
         paragraph.Append(runs);
@@ -204,16 +211,81 @@ public sealed class HtmlConverter(MainDocumentPart mainPart)
         }
     }
 
-    /// <summary>An image as a link to its source, labelled with its alt text (or file name); an embedded data image keeps just its label.</summary>
+    /// <summary>A data image embedded as a picture; otherwise a link to its source, labelled with its alt text (or file name).</summary>
     private IEnumerable<OpenXmlElement> Image(IElement img, Format format)
     {
         var src = img.GetAttribute("src") ?? "";
+        if (Picture(src, img.GetAttribute("alt") ?? "") is { } picture)
+        {
+            yield return picture;
+            yield break;
+        }
         var label = img.GetAttribute("alt") is { Length: > 0 } alt ? alt : Path.GetFileName(src.Split('?', '#')[0]);
         var run = new Run(MakeRunProperties(format), new Text("[" + label + "]") { Space = SpaceProcessingModeValues.Preserve });
         if (ImageProcessing == ImageProcessingMode.LinkExternal && !src.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && src.Length > 0)
             yield return Linked(run, format with { Link = src });
         else
             yield return run;
+    }
+
+    /// <summary>A base64 data: PNG, JPEG or GIF as an image part and an inline drawing at its pixel size,
+    /// no wider than the text; null for anything else.</summary>
+    private Run? Picture(string src, string alt)
+    {
+        var comma = src.IndexOf(',');
+        if (!src.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || comma < 0) return null;
+        var header = src[5..comma].ToLowerInvariant();
+        PartTypeInfo? type = header.Split(';')[0] switch
+        {
+            "image/png" => ImagePartType.Png,
+            "image/jpeg" or "image/jpg" => ImagePartType.Jpeg,
+            "image/gif" => ImagePartType.Gif,
+            _ => null,
+        };
+        byte[] bytes;
+        try { bytes = Convert.FromBase64String(src[(comma + 1)..]); } catch (FormatException) { return null; }
+        if (type is null || !header.EndsWith(";base64") || PixelSize(bytes) is not var (width, height)) return null;
+
+        var part = mainPart.AddImagePart(type.Value);
+        using (var stream = new MemoryStream(bytes)) part.FeedData(stream);
+        long cx = width * EmuPerPixel, cy = height * EmuPerPixel;
+        if (cx > TextWidthEmu) (cx, cy) = (TextWidthEmu, cy * TextWidthEmu / cx);
+        var id = ++_pictures;
+        var name = "Picture " + id;
+        var graphic = new A.Graphic(new A.GraphicData(new Pic.Picture(
+            new Pic.NonVisualPictureProperties(
+                new Pic.NonVisualDrawingProperties { Id = 0U, Name = name, Description = alt },
+                new Pic.NonVisualPictureDrawingProperties()),
+            new Pic.BlipFill(new A.Blip { Embed = mainPart.GetIdOfPart(part) }, new A.Stretch(new A.FillRectangle())),
+            new Pic.ShapeProperties(
+                new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = cx, Cy = cy }),
+                new A.PresetGeometry(new A.AdjustValueList()) { Preset = A.ShapeTypeValues.Rectangle })))
+        { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" });
+        return new Run(new Drawing(new DW.Inline(
+            new DW.Extent { Cx = cx, Cy = cy },
+            new DW.EffectExtent { LeftEdge = 0, TopEdge = 0, RightEdge = 0, BottomEdge = 0 },
+            new DW.DocProperties { Id = id, Name = name, Description = alt },
+            new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks { NoChangeAspect = true }),
+            graphic)
+        { DistanceFromTop = 0U, DistanceFromBottom = 0U, DistanceFromLeft = 0U, DistanceFromRight = 0U }));
+    }
+
+    /// <summary>Width and height in pixels from a PNG, GIF or JPEG header.</summary>
+    private static (long Width, long Height)? PixelSize(byte[] b)
+    {
+        if (b.Length >= 24 && b[0] == 0x89 && b[1] == (byte)'P' && b[2] == (byte)'N' && b[3] == (byte)'G')
+            return ((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23]);
+        if (b.Length >= 10 && b[0] == (byte)'G' && b[1] == (byte)'I' && b[2] == (byte)'F')
+            return (b[6] | (b[7] << 8), b[8] | (b[9] << 8));
+        // JPEG: walk the segments to the first start-of-frame (C0–CF, but not DHT C4, JPG C8 or DAC CC).
+        for (var i = 2; b.Length >= 4 && b[0] == 0xFF && b[1] == 0xD8 && i + 9 < b.Length && b[i] == 0xFF;)
+        {
+            var marker = b[i + 1];
+            if (marker is >= 0xC0 and <= 0xCF and not 0xC4 and not 0xC8 and not 0xCC)
+                return ((b[i + 7] << 8) | b[i + 8], (b[i + 5] << 8) | b[i + 6]);
+            i += 2 + ((b[i + 2] << 8) | b[i + 3]);
+        }
+        return null;
     }
 
     private OpenXmlElement Linked(Run run, Format format)
