@@ -216,8 +216,8 @@ public class WindowJobTests
         Gui.Run(async () =>
         {
             TestApp.Trial();
+            AppSettings.SidebarVisible = false;
             var w = await TestApp.OpenAsync(path);
-            Assert.False(TestApp.Get<bool>(w, "SidebarShown"));
             TestApp.Act(w, "sidebar");
             Assert.True(TestApp.Get<bool>(w, "SidebarShown"));
             // Its content is laid out once the slide ends.
