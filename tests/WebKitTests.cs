@@ -28,7 +28,7 @@ public class WebKitTests
 
             var all = JsonDocument.Parse(messages[0]).RootElement.GetProperty("all");
             Assert.Equal(200, all[0][0].GetInt32());
-            Assert.Equal("claude", AgentCatalog.Parse(all[0][2].GetString()).Single().Id);
+            Assert.Equal(["claude", "codex"], AgentCatalog.Parse(all[0][2].GetString()).Select(a => a.Id));
             Assert.Equal(404, all[1][0].GetInt32());
             Assert.Equal(200, all[2][0].GetInt32()); // "../../" is folded away by the URL itself
 
