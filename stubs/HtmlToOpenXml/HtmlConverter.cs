@@ -242,9 +242,10 @@ public sealed class HtmlConverter(MainDocumentPart mainPart)
             "image/gif" => ImagePartType.Gif,
             _ => null,
         };
+        if (type is null || !header.EndsWith(";base64")) return null;
         byte[] bytes;
         try { bytes = Convert.FromBase64String(src[(comma + 1)..]); } catch (FormatException) { return null; }
-        if (type is null || !header.EndsWith(";base64") || PixelSize(bytes) is not var (width, height)) return null;
+        if (PixelSize(bytes) is not var (width, height)) return null;
 
         var part = mainPart.AddImagePart(type.Value);
         using (var stream = new MemoryStream(bytes)) part.FeedData(stream);
