@@ -39,7 +39,7 @@ internal sealed class AboutForm : Form
         {
             // ProcessPath can be null, so the WinForms executable path is the fallback.
             if (Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath) is { } extracted)
-                icon.Image = extracted.ToBitmap();
+                using (extracted) icon.Image = extracted.ToBitmap();
         }
         catch { /* no icon: leave the picture box empty */ }
 
@@ -122,7 +122,8 @@ internal sealed class AboutForm : Form
         // A closed modeless form is disposed, so a new one is created in its place.
         if (_shared is null || _shared.IsDisposed)
             _shared = new AboutForm();
-        _shared.Show();
+        // The owner keeps the dialog above the main window and gives CenterParent its parent.
+        if (!_shared.Visible) _shared.Show(owner);
         _shared.Activate();
     }
 }

@@ -145,7 +145,7 @@ internal sealed partial class MainForm
         table.DropDownOpening += (_, _) =>
         {
             bool inTable = _edit.CaretInTable;
-            for (int i = 1; i < table.DropDownItems.Count; i++)
+            for (int i = 0; i < table.DropDownItems.Count; i++)
             {
                 table.DropDownItems[i].Enabled = inTable;
             }

@@ -213,10 +213,10 @@ sealed partial class MainForm
         });
         table.DropDownOpening += (_, _) =>
         {
-            // Every table item, including Insert Table, is enabled only while the caret line is a
-            // table row. This is rechecked on each open.
+            // Every table item after Insert Table is enabled only while the caret line is a table
+            // row. This is rechecked on each open.
             bool inTable = _edit is not null && _edit.CursorLine(out string text) && TableEditor.LineIsTableRow(text);
-            foreach (ToolStripItem i in table.DropDownItems) i.Enabled = inTable;
+            foreach (ToolStripItem i in table.DropDownItems.Cast<ToolStripItem>().Skip(1)) i.Enabled = inTable;
         };
 
         _toolbar.Items.AddRange(new ToolStripItem[]
@@ -249,7 +249,7 @@ sealed partial class MainForm
         _proToolbarItems.AddRange(after); // authoring aids, not the sidebar and modes
 
         var findButton = new ToolStripButton("Find") { ToolTipText = "Find (Ctrl+F)", Alignment = ToolStripItemAlignment.Right };
-        findButton.Click += (_, _) => StartFind("", 1);
+        findButton.Click += (_, _) => ShowFindBar();
 
         _terminalButton = new ProBadgeButton("Terminal")
         {
