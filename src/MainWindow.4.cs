@@ -348,7 +348,7 @@ internal sealed partial class MainWindow
             // "/home/docs/notes.md" is labelled "notes.md  —  docs".
             var folder = Path.GetFileName(Path.GetDirectoryName(recent)) ?? "";
             var label = Path.GetFileName(recent) + (folder.Length > 0 ? "  —  " + folder : "");
-            var item = Gio.MenuItem.New(label, null);
+            var item = Gio.MenuItem.New(label.Replace("_", "__"), null); // underscore escaping
             item.SetActionAndTargetValue("win.open-recent", Variant.NewString(recent));
             recentSection.AppendItem(item);
         }

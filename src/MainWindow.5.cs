@@ -427,8 +427,10 @@ internal sealed partial class MainWindow
 
     private void OnFolderEntryChanged(object sender, FileSystemEventArgs e)
     {
-        // A rename away from .md still changes the tree, so the old name counts too.
-        if (!IsMarkdownFile(e.Name) &&
+        // A rename away from .md still changes the tree, so the old name counts too. A folder that
+        // appears, or one that held listed files, changes the paths under it.
+        if (!IsMarkdownFile(e.Name) && !Directory.Exists(e.FullPath) &&
+            !_folderFiles.Any(f => f.StartsWith(e.FullPath + Path.DirectorySeparatorChar)) &&
             !(e is RenamedEventArgs renamed && IsMarkdownFile(renamed.OldName))) return;
         // Watcher events arrive off the UI thread.
         PostToUi(() =>

@@ -575,7 +575,7 @@ internal sealed partial class MainWindow
     /// and the destination between them, however it is written — bare, or wrapped in angle
     /// brackets, which is what lets a path hold spaces.
     /// </summary>
-    private static readonly Regex ImageRef = new(@"(!\[[^\]]*\]\()\s*<?([^)\s>]+)>?(\s+""[^""]*"")?\s*(\))", RegexOptions.Compiled);
+    private static readonly Regex ImageRef = new(@"(!\[[^\]]*\]\()\s*<?((?<=<)[^>\n]+|[^)\s>]+)>?(\s+""[^""]*"")?\s*(\))", RegexOptions.Compiled);
 
     private static readonly string[] ImageExtensions =
     [
@@ -620,8 +620,8 @@ internal sealed partial class MainWindow
     /// </summary>
     internal static bool IsBrowsable(string? name)
     {
-        // Any name without an extension passes as a folder; others must be Markdown files.
-        return name != null && (Path.GetExtension(name).Length == 0 || FolderScan.IsMarkdownFile(name));
+        // A folder passes whatever its name; a file must be a Markdown file.
+        return name != null && (Directory.Exists(name) || FolderScan.IsMarkdownFile(name));
     }
 
     /// <summary>

@@ -151,7 +151,11 @@ internal abstract partial class MarkdownEditingBase
     {
         int start = SelectionStart;
         int length = SelectionLength;
-        string clip = Text.Substring(start, length).Trim();
+        string selected = Text.Substring(start, length);
+        string clip = selected.Trim();
+        // Surrounding whitespace stays outside the link, so only the trimmed text is replaced.
+        start += length - selected.TrimStart().Length;
+        length = clip.Length;
         if (Regex.IsMatch(clip, @"^(https?://|mailto:|www\.)\S+$"))
         {
             // Offset 1 and length 9 select "link text".

@@ -5,7 +5,7 @@ namespace MarkdownReader.Tests;
 
 public class PreviewTests
 {
-    const string Doc = "# Notes\n\nSome **bold** text.\n\n## Tasks\n\n- [x] Write\n- [ ] Review\n\n## Table\n\n| Name | Qty |\n| ---- | --- |\n| Pens | 3 |\n\n![chart](chart.png)\n";
+    const string Doc = "# Notes\n\nSome **bold** text.\n\n## Tasks\n\n- [x] Write\n- [ ] Review\n\n## Table\n\n| Name | Qty |\n| ---- | --- |\n| Pens | 3 |\n\n![chart](chart.png)\n\n![copy](<chart copy.png>)\n";
 
     [Fact]
     public void TheDocumentIsRenderedAndThePageAnswersTheWindow()
@@ -14,6 +14,7 @@ public class PreviewTests
         var path = Path.Combine(folder, "notes.md");
         File.WriteAllText(path, Doc);
         File.WriteAllBytes(Path.Combine(folder, "chart.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABCAIAAAB7QOjdAAAADUlEQVR4nGP4z8AARAAI/gH/xp559wAAAABJRU5ErkJggg=="));
+        File.Copy(Path.Combine(folder, "chart.png"), Path.Combine(folder, "chart copy.png"));
         Gui.Run(async () =>
         {
             var w = await TestApp.OpenAsync(path);
@@ -23,11 +24,12 @@ public class PreviewTests
             await Gui.Until(() => TestApp.Get<Gtk.Label>(w, "_statsLabel").GetLabel().Length > 0);
             Assert.Equal("12 words", TestApp.Get<Gtk.Label>(w, "_statsLabel").GetLabel());
 
-            var shape = JsonDocument.Parse(await TestApp.PageAsync(w, "({ids: [...document.querySelectorAll('h1,h2')].map(h => h.id), boxes: [...document.querySelectorAll('input[type=checkbox]')].map(b => [b.checked, b.disabled]), cells: [...document.querySelectorAll('td')].map(c => c.textContent), img: document.querySelector('img').src.slice(0, 22)})")).RootElement;
+            var shape = JsonDocument.Parse(await TestApp.PageAsync(w, "({ids: [...document.querySelectorAll('h1,h2')].map(h => h.id), boxes: [...document.querySelectorAll('input[type=checkbox]')].map(b => [b.checked, b.disabled]), cells: [...document.querySelectorAll('td')].map(c => c.textContent), imgs: [...document.images].map(i => i.src.slice(0, 22))})")).RootElement;
             Assert.Equal("[\"notes\",\"tasks\",\"table\"]", shape.GetProperty("ids").GetRawText());
             Assert.Equal("[[true,false],[false,false]]", shape.GetProperty("boxes").GetRawText());
             Assert.Equal("[\"Pens\",\"3\"]", shape.GetProperty("cells").GetRawText());
-            Assert.Equal("data:image/png;base64,", shape.GetProperty("img").GetString());
+            // A path in angle brackets may hold a space.
+            Assert.Equal("[\"data:image/png;base64,\",\"data:image/png;base64,\"]", shape.GetProperty("imgs").GetRawText());
 
             // Find counts, steps and clears.
             Assert.Equal("[1,2]", await TestApp.PageAsync(w, "window.mdFind('e', 0).length && window.mdFind('ta', 0)"));
