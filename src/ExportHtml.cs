@@ -129,9 +129,11 @@ internal static class ExportHtml
         // paragraph.
         var root = Styled(Simplify(html), WordStyles);
 
-        // A trailing newline inside <pre> becomes an extra empty line in Word.
+        // A trailing newline inside <pre> becomes an extra empty line in Word. It is cut from the
+        // last text node, so the nested code element and its styling stay.
         foreach (var block in root.QuerySelectorAll("pre"))
-            block.TextContent = block.TextContent.TrimEnd('\n');
+            if (block.Descendants<IText>().LastOrDefault() is { } last)
+                last.Data = last.Data.TrimEnd('\n');
         return root.InnerHtml;
     }
 

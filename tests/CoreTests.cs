@@ -65,7 +65,7 @@ public class ExportHtmlTests
     public void WordHtmlDropsTheTrailingCodeNewlineAndStylesCode()
     {
         var word = ExportHtml.ForWord("<pre><code>a\nb\n</code></pre><table><tr><th>H</th></tr></table>");
-        Assert.Contains(">a\nb</pre>", word);
+        Assert.Contains("<pre style=\"font-family:Consolas;\"><code style=\"font-family:Consolas;\">a\nb</code></pre>", word);
         Assert.Contains("<th style=\"font-weight:bold;\">", word);
         Assert.Null(ExportHtml.ParseDataUrl("data:image/png;base64,@@@"));
         Assert.Null(ExportHtml.ParseDataUrl("http://x/y.png"));
