@@ -134,7 +134,7 @@ internal sealed class PtySession : IDisposable
     public void Run()
     {
         // Ignore a second start: Thread.Start throws if the thread has already been started.
-        if (_disposed || _reader.IsAlive) return;
+        if (_disposed || (_reader.ThreadState & ThreadState.Unstarted) == 0) return;
         _reader.Start();
     }
 
@@ -300,7 +300,7 @@ internal sealed class PtySession : IDisposable
                 Reap(wait: true);
             }
             // The reader stops before the descriptors it polls are closed.
-            if (_reader.ThreadState != ThreadState.Unstarted) _reader.Join(TimeSpan.FromSeconds(5));
+            if ((_reader.ThreadState & ThreadState.Unstarted) == 0) _reader.Join(TimeSpan.FromSeconds(5));
             Libc.close(_master);
             Libc.close(_wake[0]);
             Libc.close(_wake[1]);

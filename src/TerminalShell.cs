@@ -168,7 +168,7 @@ internal static class TerminalShell
     /// </summary>
     /// <remarks>
     /// Quoted as it stands, unless it contains '%': then cmd's metacharacters are
-    /// ^-escaped instead of quoting.
+    /// ^-escaped, and so are the quotes, which cmd then passes on without reading them.
     /// </remarks>
     public static string CmdArgument(string text)
     {
@@ -176,14 +176,15 @@ internal static class TerminalShell
         // why text holding '%' takes the other branch.
         if (!text.Contains('%')) return "\"" + text + "\"";
 
-        var sb = new StringBuilder();
+        var sb = new StringBuilder("^\"");
         foreach (var ch in text)
         {
-            // Unquoted, every metacharacter gets a caret, e.g. 100%&x becomes 100^%^&x.
+            // Every metacharacter gets a caret, e.g. 100% &x becomes ^"100^% ^&x^": cmd reads no
+            // quotes, while the program reads one argument inside them.
             if (ch is '%' or '&' or '(' or ')' or '<' or '>' or '^' or '|') sb.Append('^');
             sb.Append(ch);
         }
-        return sb.ToString();
+        return sb.Append("^\"").ToString();
     }
 
     /// <summary>The extensions that both shells can run directly.</summary>
