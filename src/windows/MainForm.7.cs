@@ -37,11 +37,11 @@ internal sealed partial class MainForm : Form
     static readonly string ReaderJs = ReadResource("reader.js");
     static readonly string Css = ReadResource("styles.css");
     /// <summary>
-    /// Groups: 1 is the "![alt](" opener, 2 the target without angle brackets, 3 an optional quoted
-    /// title, 4 the closing parenthesis.
+    /// Groups: 1 is the "![alt](" opener, 2 the target without angle brackets (inside them it may
+    /// hold spaces), 3 an optional quoted title, 4 the closing parenthesis.
     /// </summary>
     static readonly System.Text.RegularExpressions.Regex ImageRef = new(
-        @"(!\[[^\]]*\]\()\s*<?([^)\s>]+)>?(\s+""[^""]*"")?\s*(\))",
+        @"(!\[[^\]]*\]\()\s*<?((?<=<)[^>\n]+|[^)\s>]+)>?(\s+""[^""]*"")?\s*(\))",
         System.Text.RegularExpressions.RegexOptions.Compiled);
     static readonly string[] ImageExtensions = { ".png", ".jpg", ".jpeg", ".gif", ".svg", ".webp", ".bmp" };
     static readonly System.Text.RegularExpressions.Regex LinkTarget = new(@"\]\([^)]*\)");
