@@ -42,10 +42,11 @@ internal sealed partial class MainWindow
         }
         var action = navDecision.GetNavigationAction();
         string uri = action.GetRequest().GetUri() ?? "";
-        // A new-window request, a modifier in mask 5u, or mouse button 2 sends the link to another
+        // A new-window request, Shift or Ctrl, or the middle mouse button sends the link to another
         // window instead of replacing this page.
         bool newWindow = type == PolicyDecisionType.NewWindowAction
-            || (action.GetModifiers() & 5u) != 0 || action.GetMouseButton() == 2;
+            || (action.GetModifiers() & (uint)(ModifierType.ShiftMask | ModifierType.ControlMask)) != 0
+            || action.GetMouseButton() == Gdk.Constants.BUTTON_MIDDLE;
         // Only this page's own top-level loads go ahead in the view. Everything else is ignored
         // here and handled by the app.
         if (type == PolicyDecisionType.NavigationAction && IsOwnPage(uri) && !newWindow)
@@ -309,7 +310,7 @@ internal sealed partial class MainWindow
     {
         ["breaks"] = AppSettings.KeepLineBreaks,
         ["theme"] = AppSettings.Style,
-        ["resourceBase"] = "mdr-res://app/",
+        ["resourceBase"] = ResourceScheme.Base,
         ["platform"] = "linux",
         ["statusBar"] = AppSettings.ShowStatusBar,
         ["tasks"] = tasks,

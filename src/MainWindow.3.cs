@@ -101,7 +101,7 @@ internal sealed partial class MainWindow
             // The insert is deferred to an idle callback at default idle priority so the drop
             // handler returns first. The position was taken at drop time, before any save dialog
             // can run.
-            GLib.Functions.IdleAdd(200, () => { _ = InsertFilesAsync(files, at); return false; });
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { _ = InsertFilesAsync(files, at); return false; });
             return true;
         };
         _editor.View.AddController(drop);

@@ -170,7 +170,7 @@ internal sealed partial class MainWindow
             });
             controller.AddShortcut(Shortcut.New(trigger, action));
         }
-        ((Widget)Window).AddController(controller);
+        Window.AddController(controller);
     }
 
     private static (string Name, string? Parameter) SplitTarget(string target)

@@ -25,7 +25,7 @@ internal sealed partial class MainWindow
                 break;
             case "key": LicenseWindow.ShowShared(Window); break;
             // Unknown actions only ring the bell.
-            default: ((Gtk.Widget)Window).ErrorBell(); break;
+            default: Window.ErrorBell(); break;
         }
     }
 
@@ -48,13 +48,13 @@ internal sealed partial class MainWindow
     /// Tab buttons over a stack of the Outline, Files and Search tabs, inside a sliding revealer.
     private void BuildSidebar()
     {
-        ((Gtk.Widget)_sidebar).AddCssClass("mdr-sidebar");
-        ((Gtk.Widget)_sidebar).SetSizeRequest(MinSidebarWidth, -1);
+        _sidebar.AddCssClass("mdr-sidebar");
+        _sidebar.SetSizeRequest(MinSidebarWidth, -1);
         var tabs = Gtk.Box.New(Gtk.Orientation.Horizontal, 0);
-        ((Gtk.Widget)tabs).AddCssClass("linked");
-        ((Gtk.Widget)tabs).SetHalign(Gtk.Align.Center);
-        ((Gtk.Widget)tabs).SetMarginTop(6);
-        ((Gtk.Widget)tabs).SetMarginBottom(6);
+        tabs.AddCssClass("linked");
+        tabs.SetHalign(Gtk.Align.Center);
+        tabs.SetMarginTop(6);
+        tabs.SetMarginBottom(6);
         string[] titles = ["Outline", "Files", "Search"];
         for (int i = 0; i < 3; i++)
         {
@@ -71,75 +71,75 @@ internal sealed partial class MainWindow
                 if (button.GetActive() && !_syncingToolbar) SelectSidebarTab(tab, remember: true);
             };
             _tabButtons[i] = button;
-            tabs.Append((Gtk.Widget)button);
+            tabs.Append(button);
         }
-        _sidebar.Append((Gtk.Widget)tabs);
+        _sidebar.Append(tabs);
 
         _outlineList.SetSelectionMode(Gtk.SelectionMode.None);
         _outlineList.OnRowActivated += (_, e) => GoToHeading(e.Row.GetIndex());
-        _outlineScroll.SetChild((Gtk.Widget)_outlineList);
-        ((Gtk.Widget)_outlineScroll).SetVexpand(true);
-        _sidebarStack.AddNamed((Gtk.Widget)_outlineScroll, TabNames[0]);
+        _outlineScroll.SetChild(_outlineList);
+        _outlineScroll.SetVexpand(true);
+        _sidebarStack.AddNamed(_outlineScroll, TabNames[0]);
 
         var filesTab = Gtk.Box.New(Gtk.Orientation.Vertical, 0);
-        ((Gtk.Widget)_folderLabel).AddCssClass("mdr-dim");
+        _folderLabel.AddCssClass("mdr-dim");
         _folderLabel.SetXalign(0);
         _folderLabel.SetEllipsize(Pango.EllipsizeMode.Middle);
         // With ellipsizing, a one-character maximum lets the label shrink with the sidebar instead
         // of widening it.
         _folderLabel.SetMaxWidthChars(1);
-        ((Gtk.Widget)_folderLabel).SetMarginStart(10);
-        ((Gtk.Widget)_folderLabel).SetMarginEnd(10);
-        ((Gtk.Widget)_folderLabel).SetMarginBottom(4);
-        filesTab.Append((Gtk.Widget)_folderLabel);
+        _folderLabel.SetMarginStart(10);
+        _folderLabel.SetMarginEnd(10);
+        _folderLabel.SetMarginBottom(4);
+        filesTab.Append(_folderLabel);
         _fileList.SetSelectionMode(Gtk.SelectionMode.Single);
         _fileList.OnRowActivated += (_, e) => OnFileRowActivated(e.Row.GetIndex());
         var fileScroll = Gtk.ScrolledWindow.New();
-        fileScroll.SetChild((Gtk.Widget)_fileList);
-        ((Gtk.Widget)fileScroll).SetVexpand(true);
-        filesTab.Append((Gtk.Widget)fileScroll);
-        _sidebarStack.AddNamed((Gtk.Widget)filesTab, TabNames[1]);
+        fileScroll.SetChild(_fileList);
+        fileScroll.SetVexpand(true);
+        filesTab.Append(fileScroll);
+        _sidebarStack.AddNamed(filesTab, TabNames[1]);
 
         var searchTab = Gtk.Box.New(Gtk.Orientation.Vertical, 4);
         _searchBox.SetPlaceholderText("Search Markdown files in the folder");
-        ((Gtk.Widget)_searchBox).SetMarginStart(6);
-        ((Gtk.Widget)_searchBox).SetMarginEnd(6);
+        _searchBox.SetMarginStart(6);
+        _searchBox.SetMarginEnd(6);
         _searchBox.OnSearchChanged += (_, _) => RunSidebarSearch();
         _searchBox.OnActivate += (_, _) => RunSidebarSearch();
-        searchTab.Append((Gtk.Widget)_searchBox);
+        searchTab.Append(_searchBox);
         _searchResults.SetSelectionMode(Gtk.SelectionMode.None);
         _searchResults.OnRowActivated += (_, e) => OpenSearchHit(e.Row.GetIndex());
         var resultScroll = Gtk.ScrolledWindow.New();
-        resultScroll.SetChild((Gtk.Widget)_searchResults);
-        ((Gtk.Widget)resultScroll).SetVexpand(true);
-        searchTab.Append((Gtk.Widget)resultScroll);
-        ((Gtk.Widget)_searchStatus).AddCssClass("mdr-dim");
+        resultScroll.SetChild(_searchResults);
+        resultScroll.SetVexpand(true);
+        searchTab.Append(resultScroll);
+        _searchStatus.AddCssClass("mdr-dim");
         _searchStatus.SetXalign(0);
         _searchStatus.SetEllipsize(Pango.EllipsizeMode.End);
         // Same as the folder label: the status shrinks with the sidebar.
         _searchStatus.SetMaxWidthChars(1);
-        ((Gtk.Widget)_searchStatus).SetMarginStart(8);
-        ((Gtk.Widget)_searchStatus).SetMarginBottom(4);
-        searchTab.Append((Gtk.Widget)_searchStatus);
-        _sidebarStack.AddNamed((Gtk.Widget)searchTab, TabNames[2]);
+        _searchStatus.SetMarginStart(8);
+        _searchStatus.SetMarginBottom(4);
+        searchTab.Append(_searchStatus);
+        _sidebarStack.AddNamed(searchTab, TabNames[2]);
 
-        ((Gtk.Widget)_sidebarStack).SetVexpand(true);
-        _sidebar.Append((Gtk.Widget)_sidebarStack);
-        _sidebarRevealer.SetChild((Gtk.Widget)_sidebar);
+        _sidebarStack.SetVexpand(true);
+        _sidebar.Append(_sidebarStack);
+        _sidebarRevealer.SetChild(_sidebar);
         _sidebarRevealer.SetTransitionType(Gtk.RevealerTransitionType.SlideRight);
         _sidebarRevealer.SetTransitionDuration(180);
-        ((GObject.Object)_sidebarRevealer).OnNotify += (_, e) =>
+        _sidebarRevealer.OnNotify += (_, e) =>
         {
             // child-revealed changes only when the slide animation has finished.
             if (e.Pspec.GetName() == "child-revealed") SidebarSlid();
         };
-        _outer.SetStartChild((Gtk.Widget)_sidebarRevealer);
+        _outer.SetStartChild(_sidebarRevealer);
         // On window resize the sidebar keeps its width, and neither pane can shrink below its
         // minimum.
         _outer.SetResizeStartChild(false);
         _outer.SetShrinkStartChild(false);
         _outer.SetShrinkEndChild(false);
-        ((GObject.Object)_outer).OnNotify += (_, e) =>
+        _outer.OnNotify += (_, e) =>
         {
             // Remember a width the user dragged to, not one passed through while sliding.
             if (e.Pspec.GetName() == "position" && _sidebarLaidOut && !_sidebarSliding && SidebarShown)
@@ -157,7 +157,7 @@ internal sealed partial class MainWindow
     private void LayoutSidebar()
     {
         _outer.SetPosition(SidebarWidth);
-        ((Gtk.Widget)_sidebarRevealer).SetVisible(AppSettings.SidebarVisible);
+        _sidebarRevealer.SetVisible(AppSettings.SidebarVisible);
         _sidebarRevealer.SetRevealChild(AppSettings.SidebarVisible);
         // Restoring the tab does not count as a choice, so the search box does not take focus at
         // startup.
@@ -174,12 +174,12 @@ internal sealed partial class MainWindow
         // Position changes during the slide are not the user's dragging; the position handler
         // ignores them until SidebarSlid clears this.
         _sidebarSliding = true;
-        ((Gtk.Widget)_sidebar).SetSizeRequest(
+        _sidebar.SetSizeRequest(
             show ? SidebarWidth : Math.Max(MinSidebarWidth, _outer.GetPosition()), -1);
         // Unsetting the position lets the split follow the revealer's animated width instead of a
         // fixed divider.
         _outer.SetPosition(-1);
-        ((Gtk.Widget)_sidebarRevealer).SetVisible(true);
+        _sidebarRevealer.SetVisible(true);
         _sidebarRevealer.SetRevealChild(show);
         AppSettings.SidebarVisible = show;
         if (show) EnsureSidebarContent();
@@ -192,12 +192,12 @@ internal sealed partial class MainWindow
         // Only a slide started by ToggleSidebar is finished here; other child-revealed
         // notifications are ignored.
         if (!_sidebarSliding) return;
-        ((Gtk.Widget)_sidebar).SetSizeRequest(MinSidebarWidth, -1);
-        if (!_sidebarRevealer.GetChildRevealed()) ((Gtk.Widget)_sidebarRevealer).SetVisible(false);
+        _sidebar.SetSizeRequest(MinSidebarWidth, -1);
+        if (!_sidebarRevealer.GetChildRevealed()) _sidebarRevealer.SetVisible(false);
         _outer.SetPosition(SidebarWidth);
         // The paned keeps a sidebar revealed in the same frame empty until it lays out again.
         if (_sidebarRevealer.GetChildRevealed())
-            GLib.Functions.IdleAdd(200, () => { _outer.QueueResize(); return false; });
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { _outer.QueueResize(); return false; });
         _sidebarSliding = false;
     }
 
@@ -223,7 +223,7 @@ internal sealed partial class MainWindow
         {
             AppSettings.SidebarTab = tab;
             // Only a tab the user chose takes focus into the search box.
-            if (tab == 2) ((Gtk.Widget)_searchBox).GrabFocus();
+            if (tab == 2) _searchBox.GrabFocus();
         }
         EnsureSidebarContent();
     }
@@ -265,16 +265,16 @@ internal sealed partial class MainWindow
             var label = Gtk.Label.New(item.Text);
             label.SetXalign(0);
             label.SetEllipsize(Pango.EllipsizeMode.End);
-            ((Gtk.Widget)label).SetTooltipText(item.Text);
-            ((Gtk.Widget)label).SetMarginStart(10 + 12 * (item.Level - shallow));
-            ((Gtk.Widget)label).AddCssClass("mdr-outline-row");
-            if (item.Id == _activeHeading) ((Gtk.Widget)label).AddCssClass("mdr-outline-active");
-            _outlineList.Append((Gtk.Widget)label);
+            label.SetTooltipText(item.Text);
+            label.SetMarginStart(10 + 12 * (item.Level - shallow));
+            label.AddCssClass("mdr-outline-row");
+            if (item.Id == _activeHeading) label.AddCssClass("mdr-outline-active");
+            _outlineList.Append(label);
             _outlineLabels.Add(label);
         }
         // Rebuilding the list scrolls it back to the top; the new labels take a frame to
         // lay out, so restore the previous scroll position once they have.
-        GLib.Functions.IdleAdd(300, () => { adjustment.SetValue(top); return false; });
+        GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_LOW, () => { adjustment.SetValue(top); return false; });
     }
 
     private void SetActiveHeading(string? id)
@@ -286,17 +286,17 @@ internal sealed partial class MainWindow
         {
             if (_outline[i].Id == id)
             {
-                ((Gtk.Widget)_outlineLabels[i]).AddCssClass("mdr-outline-active");
+                _outlineLabels[i].AddCssClass("mdr-outline-active");
                 active = i;
             }
             else
             {
-                ((Gtk.Widget)_outlineLabels[i]).RemoveCssClass("mdr-outline-active");
+                _outlineLabels[i].RemoveCssClass("mdr-outline-active");
             }
         }
         // Bounds are unavailable until the row has been laid out.
         if (active < 0 || _outlineList.GetRowAtIndex(active) is not { } row) return;
-        if (!((Gtk.Widget)row).ComputeBounds((Gtk.Widget)_outlineList, out var bounds)) return;
+        if (!row.ComputeBounds(_outlineList, out var bounds)) return;
         var adjustment = _outlineScroll.GetVadjustment();
         double top = bounds.GetY(), height = bounds.GetHeight();
         // The list scrolls only when the row is out of view, then puts it a third of the way down.
@@ -315,7 +315,7 @@ internal sealed partial class MainWindow
             int line = OutlineSourceLines[index];
             if (line < 0) return;
             _editor.GoToLine(line);
-            ((Gtk.Widget)_editor.View).GrabFocus();
+            _editor.View.GrabFocus();
             HighlightEditorHeading();
             return;
         }
@@ -386,7 +386,7 @@ internal sealed partial class MainWindow
         var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(folder));
         // A root folder has no name, so the full path is shown.
         _folderLabel.SetLabel(name is { Length: > 0 } ? name : folder);
-        ((Gtk.Widget)_folderLabel).SetTooltipText(folder);
+        _folderLabel.SetTooltipText(folder);
         _expandedDirs.Clear();
         _folderFiles = [];
         _fileList.RemoveAll();
@@ -480,26 +480,26 @@ internal sealed partial class MainWindow
         foreach (var file in _folderFiles)
             FolderEntry(Path.GetDirectoryName(Path.GetRelativePath(root, file)) ?? "", ref walk).Files.Add(file);
         AddFolderRows("", 0, ref walk);
-        var rows = walk.rows;
+        var rows = walk.Rows;
 
         _fileRows = rows;
         _fileList.RemoveAll();
         foreach (var r in rows)
         {
             var box = Gtk.Box.New(Gtk.Orientation.Horizontal, 4);
-            ((Gtk.Widget)box).SetMarginStart(8 + 14 * r.Depth);
-            ((Gtk.Widget)box).SetMarginEnd(6);
-            ((Gtk.Widget)box).SetMarginTop(2);
-            ((Gtk.Widget)box).SetMarginBottom(2);
+            box.SetMarginStart(8 + 14 * r.Depth);
+            box.SetMarginEnd(6);
+            box.SetMarginTop(2);
+            box.SetMarginBottom(2);
             string icon = r.IsFile ? "text-x-generic-symbolic"
                 : _expandedDirs.Contains(r.Path) ? "pan-down-symbolic" : "pan-end-symbolic";
             box.Append(Gtk.Image.NewFromIconName(icon));
             var label = Gtk.Label.New(Path.GetFileName(r.Path));
             label.SetXalign(0);
             label.SetEllipsize(Pango.EllipsizeMode.End);
-            ((Gtk.Widget)label).SetTooltipText(r.Path);
+            label.SetTooltipText(r.Path);
             box.Append(label);
-            _fileList.Append((Gtk.Widget)box);
+            _fileList.Append(box);
         }
         SelectCurrentFileRow();
     }
@@ -564,13 +564,13 @@ internal sealed partial class MainWindow
         foreach (var hit in hits)
         {
             var row = Gtk.Box.New(Gtk.Orientation.Vertical, 1);
-            ((Gtk.Widget)row).SetMarginStart(8);
-            ((Gtk.Widget)row).SetMarginEnd(8);
-            ((Gtk.Widget)row).SetMarginTop(3);
-            ((Gtk.Widget)row).SetMarginBottom(3);
+            row.SetMarginStart(8);
+            row.SetMarginEnd(8);
+            row.SetMarginTop(3);
+            row.SetMarginBottom(3);
             // Hit lines are zero-based and shown one-based.
             var where = Gtk.Label.New($"{Path.GetRelativePath(root, hit.Path)}:{hit.Line + 1}");
-            ((Gtk.Widget)where).AddCssClass("mdr-hit-where");
+            where.AddCssClass("mdr-hit-where");
             where.SetXalign(0);
             where.SetEllipsize(Pango.EllipsizeMode.Middle);
             var snippet = Gtk.Label.New(hit.Snippet);
@@ -623,49 +623,49 @@ internal sealed partial class MainWindow
 
     private void BuildStatusBar()
     {
-        ((Gtk.Widget)_statusBar).AddCssClass("mdr-statusbar");
-        ((Gtk.Widget)_linkLabel).AddCssClass("mdr-dim");
-        ((Gtk.Widget)_linkLabel).AddCssClass("caption");
+        _statusBar.AddCssClass("mdr-statusbar");
+        _linkLabel.AddCssClass("mdr-dim");
+        _linkLabel.AddCssClass("caption");
         _linkLabel.SetEllipsize(Pango.EllipsizeMode.Middle);
         _linkLabel.SetSingleLineMode(true);
         _linkLabel.SetXalign(0);
-        ((Gtk.Widget)_linkLabel).SetHexpand(true);
-        ((Gtk.Widget)_linkLabel).SetMarginStart(4);
-        ((Gtk.Widget)_linkLabel).SetMarginEnd(8);
-        _statusBar.Append((Gtk.Widget)_linkLabel);
+        _linkLabel.SetHexpand(true);
+        _linkLabel.SetMarginStart(4);
+        _linkLabel.SetMarginEnd(8);
+        _statusBar.Append(_linkLabel);
 
         _trialButton = Gtk.Button.NewWithLabel("");
-        ((Gtk.Widget)_trialButton).AddCssClass("flat");
-        ((Gtk.Widget)_trialButton).AddCssClass("mdr-trial");
-        ((Gtk.Widget)_trialButton).SetTooltipText("Your Markdown Pro trial — click for license options");
+        _trialButton.AddCssClass("flat");
+        _trialButton.AddCssClass("mdr-trial");
+        _trialButton.SetTooltipText("Your Markdown Pro trial — click for license options");
         _trialButton.OnClicked += (_, _) => LicenseWindow.ShowShared(Window);
-        _statusBar.Append((Gtk.Widget)_trialButton);
+        _statusBar.Append(_trialButton);
 
-        ((Gtk.Widget)_statsLabel).AddCssClass("mdr-dim");
-        ((Gtk.Widget)_statsLabel).AddCssClass("caption");
-        ((Gtk.Widget)_statsLabel).SetMarginStart(6);
-        ((Gtk.Widget)_statsLabel).SetMarginEnd(6);
-        _statusBar.Append((Gtk.Widget)_statsLabel);
+        _statsLabel.AddCssClass("mdr-dim");
+        _statsLabel.AddCssClass("caption");
+        _statsLabel.SetMarginStart(6);
+        _statsLabel.SetMarginEnd(6);
+        _statusBar.Append(_statsLabel);
 
-        _statusBar.Append((Gtk.Widget)Separator());
-        _statusBar.Append((Gtk.Widget)IconButton("zoom-out-symbolic", "Zoom out (Ctrl+-)", () => AdjustZoom(-0.1)));
+        _statusBar.Append(Separator());
+        _statusBar.Append(IconButton("zoom-out-symbolic", "Zoom out (Ctrl+-)", () => AdjustZoom(-0.1)));
         _zoomButton = TextButton("100%", "Reset zoom to 100% (Ctrl+0)", () => SetZoom(1.0));
-        _statusBar.Append((Gtk.Widget)_zoomButton);
-        _statusBar.Append((Gtk.Widget)IconButton("zoom-in-symbolic", "Zoom in (Ctrl++)", () => AdjustZoom(0.1)));
+        _statusBar.Append(_zoomButton);
+        _statusBar.Append(IconButton("zoom-in-symbolic", "Zoom in (Ctrl++)", () => AdjustZoom(0.1)));
 
-        ((Gtk.Widget)_statusBar).SetVisible(AppSettings.ShowStatusBar);
+        _statusBar.SetVisible(AppSettings.ShowStatusBar);
     }
 
     private void UpdateStatusBar()
     {
-        ((Gtk.Widget)_trialButton).SetVisible(Edition.InTrial);
+        _trialButton.SetVisible(Edition.InTrial);
         _trialButton.SetLabel(Edition.Trial.Label);
         // Invariant culture gives the same digits everywhere; a zoom of 1.1 shows "110%".
         _zoomButton.SetLabel(string.Create(CultureInfo.InvariantCulture, $"{Math.Round(_zoom * 100)}%"));
         bool show = AppSettings.ShowStatusBar;
-        if (((Gtk.Widget)_statusBar).GetVisible() != show)
+        if (_statusBar.GetVisible() != show)
         {
-            ((Gtk.Widget)_statusBar).SetVisible(show);
+            _statusBar.SetVisible(show);
             // Hidden hover text would otherwise reappear stale when the bar is shown again.
             if (!show) ShowLinkStatus(null);   // clear hover text that is no longer seen
         }
@@ -681,7 +681,7 @@ internal sealed partial class MainWindow
         // Reading time is left out when it rounds to zero minutes.
         if (minutes > 0) text += string.Format(count, " · {0} min", minutes);
         _statsLabel.SetLabel(text);
-        ((Gtk.Widget)_statsLabel).SetTooltipText(string.Format(count, "{0:N0} characters", characters));
+        _statsLabel.SetTooltipText(string.Format(count, "{0:N0} characters", characters));
     }
 
     /// Show a hovered link on one line of the status bar; null clears it.
@@ -763,7 +763,7 @@ internal sealed partial class MainWindow
     /// True only while the focused widget lies within the terminal view.
     /// </summary>
     private bool TerminalFocused => _termView != null
-        && ((Gtk.Window)Window).GetFocus() is { } w && IsInside(w, _termView);
+        && Window.GetFocus() is { } w && IsInside(w, _termView);
 
     /// The document's folder, falling back to home.
     private string TerminalFolder =>

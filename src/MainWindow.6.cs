@@ -159,7 +159,7 @@ sealed partial class MainWindow
                     (int)Math.Round(total * Math.Clamp(AppSettings.TerminalFraction, 0.1, 0.9)));
             // The paned keeps a panel revealed in the same frame hidden until it lays out again;
             // only then can the terminal take the keyboard.
-            GLib.Functions.IdleAdd(200, () => { _termPaned.QueueResize(); if (_termReady) FocusTerminal(); return false; });
+            GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, () => { _termPaned.QueueResize(); if (_termReady) FocusTerminal(); return false; });
         }
         else if (!_termRevealer.GetRevealChild())
         {
@@ -429,7 +429,7 @@ sealed partial class MainWindow
             // Up to 64 KB a flush, so output from typing — which arrives as single
             // characters — isn't one script per keystroke.
             using var chunk = new MemoryStream();
-            while (_termOutput.Count > 0 && chunk.Length + _termOutput.Peek().Length <= 64 * 1024)
+            while (_termOutput.Count > 0 && chunk.Length + _termOutput.Peek().Length <= TerminalChunk)
                 chunk.Write(_termOutput.Dequeue());
             // A single chunk larger than 64 KB is taken alone, so the queue always moves forward.
             // With 40 KB then 30 KB queued, one flush takes the 40 KB, and the next takes the 30

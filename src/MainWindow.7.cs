@@ -7,8 +7,6 @@ namespace MarkdownReader;
 
 internal sealed partial class MainWindow
 {
-	private sealed partial record OutlineItem;
-
 	private sealed record FileRow(string Path, bool IsFile, int Depth);
 
 	private Func<string, Task> BrandedPrintStep(string logo, PdfBrand brand)
@@ -57,7 +55,7 @@ internal sealed partial class MainWindow
 		if (_pendingFind is { } find)
 		{
 			_pendingFind = null;
-			StartFind(find.Item1, find.Item2);
+			StartFind(find.Query, find.Index);
 		}
 	}
 
@@ -155,13 +153,7 @@ internal sealed partial class MainWindow
 		_editor.Centered = mode == ViewMode.Edit;
 		if (mode == ViewMode.Split)
 		{
-			GLib.Functions.IdleAdd(200, () =>
-			{
-				// Returning false runs this once, after layout, giving the editor 42% of the
-				// split.
-				_split.SetPosition((int)(_split.GetWidth() * 0.42));
-				return false;
-			});
+			GLib.Functions.IdleAdd(GLib.Constants.PRIORITY_DEFAULT_IDLE, PlaceSplitDivider);
 		}
 		UpdateToolbar();
 		RefreshAuthorship();

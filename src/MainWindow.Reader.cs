@@ -630,7 +630,7 @@ internal sealed partial class MainWindow
     /// </summary>
     private (SortedSet<string> Dirs, List<string> Files) FolderEntry(string rel, ref FileTreeWalk walk)
     {
-        if (!walk.byDir.TryGetValue(rel, out var parts))
+        if (!walk.ByDir.TryGetValue(rel, out var parts))
         {
             parts =
             (
@@ -638,7 +638,7 @@ internal sealed partial class MainWindow
                 new List<string>()
             );
 
-            walk.byDir[rel] = parts;
+            walk.ByDir[rel] = parts;
 
             if (rel.Length > 0)
             {
@@ -655,21 +655,21 @@ internal sealed partial class MainWindow
     /// <summary>The state of one walk of the file tree: its root, each folder's entries, and the rows made.</summary>
     private struct FileTreeWalk(string root)
     {
-        public readonly string root = root;
-        public readonly Dictionary<string, (SortedSet<string> Dirs, List<string> Files)> byDir = new(StringComparer.Ordinal);
-        public readonly List<FileRow> rows = new();
+        public readonly string Root = root;
+        public readonly Dictionary<string, (SortedSet<string> Dirs, List<string> Files)> ByDir = new(StringComparer.Ordinal);
+        public readonly List<FileRow> Rows = new();
     }
 
     /// <summary>The recursive walk, as its own frame.</summary>
     private void AddFolderRows(string rel, int depth, ref FileTreeWalk walk)
     {
-        // rel must already be in byDir, or the indexer throws.
-        var (dirs, files) = walk.byDir[rel];
+        // rel must already be in ByDir, or the indexer throws.
+        var (dirs, files) = walk.ByDir[rel];
 
         foreach (var dir in dirs)
         {
-            var path = Path.Combine(walk.root, dir);
-            walk.rows.Add(new FileRow(path, false, depth));
+            var path = Path.Combine(walk.Root, dir);
+            walk.Rows.Add(new FileRow(path, false, depth));
 
             // Only expanded folders are walked into; collapsed ones show as a single row.
             if (_expandedDirs.Contains(path))
@@ -681,7 +681,7 @@ internal sealed partial class MainWindow
         // Within a folder, subfolders come first, then files sorted by name, ignoring case.
         foreach (var file in files.OrderBy(Path.GetFileName, StringComparer.CurrentCultureIgnoreCase))
         {
-            walk.rows.Add(new FileRow(file, true, depth));
+            walk.Rows.Add(new FileRow(file, true, depth));
         }
     }
 
@@ -722,5 +722,5 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>One heading in the outline.</summary>
-    private sealed partial record OutlineItem(string Id, int Level, string Text);
+    private sealed record OutlineItem(string Id, int Level, string Text);
 }

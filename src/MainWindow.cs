@@ -185,10 +185,7 @@ sealed partial class MainWindow
     private readonly Label _statsLabel = Label.New("");
 
     // Terminal
-    private const string TerminalUrl = "mdr-res://app/terminal.html";
-    /// <summary>
-    /// 64 * 1024 is 65,536 bytes.
-    /// </summary>
+    private const string TerminalUrl = ResourceScheme.Base + "terminal.html";
     private const int TerminalChunk = 64 * 1024;
     private readonly Paned _termPaned = Paned.New(Orientation.Vertical);
     private readonly Box _termPanel = Box.New(Orientation.Vertical, 0);
@@ -209,9 +206,6 @@ sealed partial class MainWindow
     private AgentDefinition? _termPendingAgent;
     private bool _termLayingOut;
     private const int MinTerminalHeight = 80;
-    /// <summary>
-    /// 1 &lt;&lt; 20 is 1,048,576 bytes.
-    /// </summary>
     private const int TerminalBacklog = 1 << 20;
 
     private static Dictionary<string, AgentLocation>? s_agentLocations;
