@@ -1,24 +1,11 @@
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Adw;
 using Gdk;
-using Gio;
-using GObject;
 using Gtk;
-using JavaScriptCore;
 using WebKit;
-using AppAction = Gio.Action;
-using PolicyDecision = WebKit.PolicyDecision;
-using NavigationPolicyDecision = WebKit.NavigationPolicyDecision;
-using Rectangle = Gdk.Rectangle;
-using Range = System.Range;
-using Task = System.Threading.Tasks.Task;
-using File = System.IO.File;
-using FileInfo = System.IO.FileInfo;
 
 namespace MarkdownReader;
 

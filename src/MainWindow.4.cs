@@ -2,20 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading.Tasks;
-using Adw;
 using Gdk;
 using GLib;
-using GObject;
 using Gtk;
-using GtkSource;
-using System.Text.Json.Serialization;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
-using System.Text.Json;
 
 namespace MarkdownReader;
 

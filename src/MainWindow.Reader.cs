@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Gtk;
-using WebKit;
 
 namespace MarkdownReader;
 
