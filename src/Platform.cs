@@ -16,10 +16,7 @@ namespace MarkdownReader {
         private const string Lib = "libc.so.6";
         public const int O_RDWR = 2;
         public const int O_NOCTTY = 256;
-        /// <summary>
-        /// 524288 is 0x80000.
-        /// </summary>
-        public const int O_CLOEXEC = 524288;
+        public const int O_CLOEXEC = 0x80000;
         public const int EINTR = 4;
         public const int EIO = 5;
         public const int EAGAIN = 11;

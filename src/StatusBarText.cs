@@ -12,19 +12,19 @@ internal static class StatusBarText
         if (text.Length == 0 || measure(text) <= maxWidth) return text;
         // If even the ellipsis does not fit, nothing is shown.
         if (measure(Ellipsis) > maxWidth) return "";
-        var shown = 0;
+        var low = 0;
         var high = text.Length - 1;
         var best = Ellipsis;
         // Binary search over the kept character count from 0 to Length-1; it assumes the measured
         // width grows with kept.
-        while (shown <= high)
+        while (low <= high)
         {
-            var kept = (shown + high) / 2;
+            var kept = (low + high) / 2;
             var candidate = Shorten(text, kept);
             if (measure(candidate) <= maxWidth)
             {
                 best = candidate;
-                shown = kept + 1;
+                low = kept + 1;
             }
             else high = kept - 1;
         }

@@ -52,7 +52,7 @@ internal static class Theme
         {
             _css = CssProvider.New();
             _css.LoadFromString(Css);
-            StyleContext.AddProviderForDisplay(display, _css, 600);
+            StyleContext.AddProviderForDisplay(display, _css, Gtk.Constants.STYLE_PROVIDER_PRIORITY_APPLICATION);
         }
     }
 
@@ -64,7 +64,7 @@ internal static class Theme
         if (_editorCss is null)
         {
             _editorCss = CssProvider.New();
-            StyleContext.AddProviderForDisplay(display, _editorCss, 601);
+            StyleContext.AddProviderForDisplay(display, _editorCss, Gtk.Constants.STYLE_PROVIDER_PRIORITY_APPLICATION + 1);
         }
         var safe = family.Replace("\\", "").Replace("\"", "").Replace(";", "").Replace("}", "");
         _editorCss.LoadFromString(safe.Length > 0 ? $"textview.mdr-editor {{ font-family: \"{safe}\", monospace; }}" : "");

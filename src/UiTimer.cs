@@ -14,7 +14,7 @@ internal sealed class UiTimer(TimeSpan interval, Action tick, bool repeat = fals
     public void Start()
     {
         Stop();
-        _source = GLib.Functions.TimeoutAdd(0, _interval, () =>
+        _source = GLib.Functions.TimeoutAdd(GLib.Constants.PRIORITY_DEFAULT, _interval, () =>
         {
             // Cleared before tick runs, so the tick can re-arm with Start and a later Stop does
             // not remove a source that has already fired.
