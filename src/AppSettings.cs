@@ -325,9 +325,9 @@ internal static class AppSettings
         {
             string name = _data.Brand.Logo;
             // Stored as a bare file name inside AppData; reject anything that isn't one.
-            if (string.IsNullOrEmpty(name) || name != System.IO.Path.GetFileName(name))
+            if (string.IsNullOrEmpty(name) || name != Path.GetFileName(name))
                 return null;
-            string full = System.IO.Path.Combine(AppDataFolder, name);
+            string full = Path.Combine(AppDataFolder, name);
             return File.Exists(full) ? full : null;
         }
     }
@@ -340,8 +340,8 @@ internal static class AppSettings
         // The millisecond timestamp gives each import a new name, for example "Logo-<ms>.png", and
         // the extension is lower-cased.
         string name = $"Logo-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}" +
-                      System.IO.Path.GetExtension(file).ToLowerInvariant();
-        File.Copy(file, System.IO.Path.Combine(AppDataFolder, name), true);
+                      Path.GetExtension(file).ToLowerInvariant();
+        File.Copy(file, Path.Combine(AppDataFolder, name), true);
         // The old logo is removed only after the copy succeeds, so a failed copy keeps the current
         // logo. When the names match, deleting would remove the file just written.
         if (name != _data.Brand.Logo)

@@ -169,12 +169,12 @@ sealed class SettingsWindow
         row.SetTitle(title);
         button.SetLevel(FontLevel.Family);
         button.SetValign(Align.Center);
-        var reset_ = Button.NewWithLabel("Default");
-        reset_.SetValign(Align.Center);
-        reset_.AddCssClass("flat");
-        reset_.OnClicked += (_, _) => reset();
+        var resetButton = Button.NewWithLabel("Default");
+        resetButton.SetValign(Align.Center);
+        resetButton.AddCssClass("flat");
+        resetButton.OnClicked += (_, _) => reset();
         row.AddSuffix(button);
-        row.AddSuffix(reset_);
+        row.AddSuffix(resetButton);
         return row;
     }
 
@@ -371,8 +371,7 @@ sealed class SettingsWindow
         resetAccent.AddCssClass("flat");
         resetAccent.OnClicked += (_, _) =>
         {
-            // Must match the fallback in SyncAccent.
-            AppSettings.BrandAccent = "#1F4E79";
+            AppSettings.BrandAccent = AppSettings.DefaultAccent;
             SyncAccent();
         };
         accentRow.AddSuffix(_accent);
@@ -502,7 +501,7 @@ sealed class SettingsWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             await Dialogs.InfoAsync(_owner,
-                "Couldn't use \"" + System.IO.Path.GetFileName(path) + "\" as the logo.", ex.Message);
+                "Couldn't use \"" + Path.GetFileName(path) + "\" as the logo.", ex.Message);
         }
 
         // Runs after a failure as well, so the preview reflects whatever logo is stored.
@@ -531,7 +530,7 @@ sealed class SettingsWindow
             var color = new RGBA();
             if (!color.Parse(AppSettings.BrandAccent))
             {
-                color.Parse("#1F4E79");
+                color.Parse(AppSettings.DefaultAccent);
             }
 
             _accent.SetRgba(color);
