@@ -459,8 +459,8 @@ internal sealed partial class MainWindow
         List<string> files;
         try
         {
-            // At most 5000 files are listed.
-            files = await Task.Run(() => FolderScan.MarkdownFiles(root, cts.Token).Take(5000).ToList(), cts.Token);
+            // At most MaxFiles files are listed.
+            files = await Task.Run(() => FolderScan.MarkdownFiles(root, cts.Token).Take(FolderScan.MaxFiles).ToList(), cts.Token);
         }
         catch (OperationCanceledException) { return; }
         // A newer scan, or a closed window, makes this result obsolete.
@@ -526,7 +526,7 @@ internal sealed partial class MainWindow
         if (_path == null) return;
         int index = _fileRows.FindIndex(r => r.IsFile && AppSettings.SamePath(r.Path, _path));
         // The document may be missing from the tree, for example inside a collapsed folder or past
-        // the 5000-file limit.
+        // the MaxFiles limit.
         if (index >= 0 && _fileList.GetRowAtIndex(index) is { } row) _fileList.SelectRow(row);
         else _fileList.UnselectAll();
     }
@@ -552,7 +552,7 @@ internal sealed partial class MainWindow
         try
         {
             hits = await Task.Run(
-                () => FolderScan.Search(FolderScan.MarkdownFiles(root, cts.Token).Take(5000), query, cts.Token),
+                () => FolderScan.Search(FolderScan.MarkdownFiles(root, cts.Token).Take(FolderScan.MaxFiles), query, cts.Token),
                 cts.Token);
         }
         catch (OperationCanceledException) { return; }
@@ -580,14 +580,14 @@ internal sealed partial class MainWindow
             row.Append(snippet);
             _searchResults.Append(row);
         }
-        var count = CultureInfo.CurrentCulture;
-        // A count of 500 or more is shown as the first 500.
+        var culture = CultureInfo.CurrentCulture;
+        // A count of MaxHits or more is shown as the first MaxHits.
         _searchStatus.SetLabel(hits.Count switch
         {
             0 => "No matches",
             1 => "1 match",
-            < 500 => string.Format(count, "{0:N0} matches", hits.Count),
-            _ => string.Format(count, "First {0:N0} matches", 500)
+            < FolderScan.MaxHits => string.Format(culture, "{0:N0} matches", hits.Count),
+            _ => string.Format(culture, "First {0:N0} matches", FolderScan.MaxHits)
         });
     }
 
@@ -675,13 +675,13 @@ internal sealed partial class MainWindow
 
     private void ShowStats(int words, int characters, int minutes)
     {
-        var count = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
         // Only exactly one word takes the singular.
-        string text = words == 1 ? "1 word" : string.Format(count, "{0:N0} words", words);
+        string text = words == 1 ? "1 word" : string.Format(culture, "{0:N0} words", words);
         // Reading time is left out when it rounds to zero minutes.
-        if (minutes > 0) text += string.Format(count, " · {0} min", minutes);
+        if (minutes > 0) text += string.Format(culture, " · {0} min", minutes);
         _statsLabel.SetLabel(text);
-        _statsLabel.SetTooltipText(string.Format(count, "{0:N0} characters", characters));
+        _statsLabel.SetTooltipText(string.Format(culture, "{0:N0} characters", characters));
     }
 
     /// Show a hovered link on one line of the status bar; null clears it.
