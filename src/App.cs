@@ -173,7 +173,7 @@ internal sealed class App
         {
             path = doc.Extract();
         }
-        catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             await Dialogs.InfoAsync(ActiveWindow?.Window, $"\"{doc.WindowTitle}\" couldn't be opened.", ex.Message);
             return;
