@@ -1,8 +1,5 @@
-using Adw;
-using Gtk;
 using System.Collections.Generic;
 using System.IO;
-using Task = System.Threading.Tasks.Task;
 
 namespace MarkdownReader;
 

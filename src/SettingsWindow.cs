@@ -4,13 +4,8 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Adw;
 using Gdk;
-using Gio;
-using Action = System.Action;
-using GObject;
 using Gtk;
 using Pango;
-using Task = System.Threading.Tasks.Task;
-using Window = Adw.Window;
 
 /// <summary>
 /// Preferences: a GNOME preferences dialog, one card per concern, like stock

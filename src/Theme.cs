@@ -1,6 +1,5 @@
 using Gdk;
 using Gtk;
-using Adw;
 
 namespace MarkdownReader;
 
