@@ -6,12 +6,12 @@ namespace MarkdownReader;
 /// <summary>Clipboard access: rich text out, images and file lists in.</summary>
 internal static partial class ClipboardHelper
 {
-    private const string Gtk4 = "libgtk-4.so.1";
+    private const string GtkLib = "libgtk-4.so.1";
     private const string GLibLib = "libglib-2.0.so.0";
     private const string GObjectLib = "libgobject-2.0.so.0";
     private const string GioLib = "libgio-2.0.so.0";
 
-    [LibraryImport(Gtk4)]
+    [LibraryImport(GtkLib)]
     private static partial nint gdk_file_list_get_files(nint fileList);
 
     [LibraryImport(GLibLib)]
@@ -26,7 +26,7 @@ internal static partial class ClipboardHelper
     [LibraryImport(GioLib)]
     private static partial nint g_file_get_path(nint file);
 
-    [LibraryImport(Gtk4)]
+    [LibraryImport(GtkLib)]
     private static partial nint gdk_content_provider_new_union([In] nint[] providers, nuint count);
 
     private static Gdk.Clipboard Clipboard(Gtk.Widget widget) => widget.GetClipboard();
@@ -114,8 +114,8 @@ internal static partial class ClipboardHelper
                 reply.TrySetResult(new List<string>());
             }
         });
-        // Priority 0 is the default GLib priority; no cancellable is passed.
-        Gdk.Internal.Clipboard.ReadValueAsync(clipboard.Handle.DangerousGetHandle(), Gdk.FileList.GetGType(), 0, IntPtr.Zero, callback.NativeCallback, IntPtr.Zero);
+        // No cancellable is passed.
+        Gdk.Internal.Clipboard.ReadValueAsync(clipboard.Handle.DangerousGetHandle(), Gdk.FileList.GetGType(), GLib.Constants.PRIORITY_DEFAULT, IntPtr.Zero, callback.NativeCallback, IntPtr.Zero);
         return reply.Task;
     }
 
