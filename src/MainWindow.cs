@@ -607,7 +607,7 @@ sealed partial class MainWindow
         {
             // On a 64-bit struct passwd, pw_name (8) + pw_passwd (8) + pw_uid (4) + pw_gid (4)
             // place pw_gecos at byte offset 24.
-            var gecos = Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(info, 24)); // pw_gecos
+            var gecos = Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(info, Libc.PasswdGecosOffset));
             // Only the part before the first comma is the name: "Full Name,Office,Phone" gives
             // "Full Name", and ",Office" gives an empty string, which falls back to the login
             // name.

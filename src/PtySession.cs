@@ -74,10 +74,10 @@ internal sealed class PtySession : IDisposable
     {
         // Raw memory for libc's opaque spawn attributes, file actions and two signal sets, each
         // large enough for what libc writes there.
-        var attrs = Marshal.AllocHGlobal(1024);
-        var actions = Marshal.AllocHGlobal(512);
-        var everything = Marshal.AllocHGlobal(128);
-        var nothing = Marshal.AllocHGlobal(128);
+        var attrs = Marshal.AllocHGlobal(Libc.SpawnAttrSize);
+        var actions = Marshal.AllocHGlobal(Libc.FileActionsSize);
+        var everything = Marshal.AllocHGlobal(Libc.SigSetSize);
+        var nothing = Marshal.AllocHGlobal(Libc.SigSetSize);
         var strings = new List<nint>();
         nint Str(string s) { var p = Marshal.StringToCoTaskMemUTF8(s); strings.Add(p); return p; }
         // Destroy is called in finally only for structures whose init succeeded.
@@ -209,7 +209,7 @@ internal sealed class PtySession : IDisposable
                 if (n < 0)
                 {
                     var err = Libc.LastError;
-                    if (err is 4 or 11) continue;      // EINTR, EAGAIN
+                    if (err is Libc.EINTR or Libc.EAGAIN) continue;
                     return;
                 }
                 offset += (int)n;
@@ -229,7 +229,7 @@ internal sealed class PtySession : IDisposable
             // Hangup ends the session only once nothing is left to read; read() returning 0 ends it as well.
             if (Libc.poll(descriptors, 2, -1) < 0)
             {
-                if (Libc.LastError == 4) continue;     // EINTR
+                if (Libc.LastError == Libc.EINTR) continue;
                 break;
             }
             if (descriptors[1].REvents != 0 || _disposed) break;
@@ -242,7 +242,7 @@ internal sealed class PtySession : IDisposable
                 if (n > 0) { Output?.Invoke(buffer.AsSpan(0, (int)n).ToArray()); continue; }
                 // Any other error ends the session, including the one the master reports once no
                 // slave side is open.
-                if (n == 0 || Libc.LastError is not (4 or 11)) break;     // EINTR, EAGAIN
+                if (n == 0 || Libc.LastError is not (Libc.EINTR or Libc.EAGAIN)) break;
             }
             else if ((descriptors[0].REvents & (Libc.POLLHUP | Libc.POLLERR | Libc.POLLNVAL)) != 0)
             {
@@ -264,7 +264,7 @@ internal sealed class PtySession : IDisposable
         if (Volatile.Read(ref _exited) != 0) return true;
         int reaped;
         do { reaped = Libc.waitpid(Pid, out _, wait ? 0 : Libc.WNOHANG); }
-        while (reaped < 0 && Libc.LastError == 4);
+        while (reaped < 0 && Libc.LastError == Libc.EINTR);
         if (reaped == Pid || reaped < 0)
         {
             // A pid already collected elsewhere reports back as invalid — either way the child is gone.
