@@ -135,7 +135,7 @@ internal static class EmlMessage
         {
             // 45 UTF-8 bytes encode to 60 base64 characters, or 72 with the "=?UTF-8?B?" and "?="
             // wrapper, which stays under the 75-character limit for one encoded word.
-            if (Encoding.UTF8.GetByteCount(currentWord?.ToString() + element) > 45)
+            if (Encoding.UTF8.GetByteCount(currentWord.ToString() + element) > 45)
             {
                 words.Add(Word(currentWord.ToString()));
                 currentWord.Clear();

@@ -1,7 +1,6 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using HtmlToOpenXml;
-using System.Runtime.Versioning;
 
 namespace MarkdownReader;
 
@@ -13,7 +12,7 @@ internal static class WordExport
         // Create overwrites any file already at path. Disposing the package writes it out.
         using var document = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
         MainDocumentPart main = document.AddMainDocumentPart();
-        main.Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new Body());
+        main.Document = new Document(new Body());
 
         // Images become links to their sources rather than embedded copies, so the document needs
         // them to stay reachable.
