@@ -5,7 +5,6 @@ namespace MarkdownReader;
 /// record to who changed it, keeps the persisted author set, and writes the
 /// <c>.mdcode</c> sidecar.
 /// </summary>
-/// <remarks>Category theory. **Logic** — the document's in-memory copy; the sidecar is its persisted snapshot, so this type keeps them equal by construction (build the merged working ledger, then save). **Deep module** — the whole ledger lifecycle behind Open/Record/MoveTo/Clear; the UI never touches AttributedLine lists. **High cohesion** — every method is about this document's attribution. **Information hiding** — `_lines`, save timing, atomic-sidecar details.</remarks>
 internal sealed class AuthorshipTracker
 {
     /// <summary>

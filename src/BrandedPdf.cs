@@ -1,3 +1,4 @@
+using System.Globalization;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -12,7 +13,6 @@ internal sealed record PdfBrand(string Organization, string LogoPath, string Acc
 /// <summary>
 /// Stamps a PDF after it is written: header logo and text across the top, footer text with page numbers across the bottom, all within the page's side margins. An optional cover page is left unstamped and out of the page count. The margin constants mirror the page layout the content was printed with.
 /// </summary>
-/// <remarks>Category theory. **Logic** — a header-or-footer controls rectangle drawn over known margins. **Deep module** — one public stamp function; font resolution and measuring are internal. **High cohesion** — it only knows how to stamp a PDF. **Information hiding** — margin and colour constants.</remarks>
 internal static partial class BrandedPdf
 {
     // The CSS page layout these positions mirror.
@@ -42,7 +42,7 @@ internal static partial class BrandedPdf
         var tiny = new XFont(Family, 8, XFontStyleEx.Regular, opts);
         var ink = new XSolidBrush(XColor.FromArgb(0x1F, 0x23, 0x28));
         var muted = new XSolidBrush(XColor.FromArgb(0x65, 0x6D, 0x76));
-        var rule = new XPen(ParseColor(brand.Accent), MarginSide);
+        var rule = new XPen(ParseColor(brand.Accent), 0.75);
         // Disposing a null logo is a no-op, so no logo is loaded when the header is off.
         using var logo = brand.Header ? LoadLogo(brand.LogoPath) : null;
 
@@ -126,9 +126,9 @@ internal static partial class BrandedPdf
         var h = hex.TrimStart('#');
         // Only six hex digits are accepted; anything else, such as "#abc" or an empty string,
         // falls back to the default colour.
-        return h.Length == 6 && int.TryParse(h, System.Globalization.NumberStyles.HexNumber, null, out var rgb)
+        return h.Length == 6 && int.TryParse(h, NumberStyles.HexNumber, null, out var rgb)
             ? XColor.FromArgb(rgb >> 16 & 255, rgb >> 8 & 255, rgb & 255)
-            : ParseColor("#1F4E79");
+            : ParseColor(AppSettings.DefaultAccent);
     }
 
     static IFontResolver CreateFontResolver() => new LinuxFontResolver();

@@ -19,7 +19,7 @@ internal sealed partial class MainWindow
 				await RunScriptAsync("window.mdPrepareBrandedPrint && window.mdPrepareBrandedPrint(" + BrandJson(logo) + ")");
 				try
 				{
-					await PrintToPdfAsync(printed, 0.85, 0.8, 0.75);
+					await PrintToPdfAsync(printed, BrandedPdf.MarginTop, BrandedPdf.MarginBottom, BrandedPdf.MarginSide);
 				}
 				finally
 				{
