@@ -94,7 +94,7 @@ internal sealed class AuthorshipTracker
     /// An id with no registered author gets a kind from the id heuristic and uses the id as its
     /// display name.
     /// </summary>
-    Author Named(string id) => _authors.TryGetValue(id, out var a) ? a : new Author(id, Authorship.IsHuman(id) ? "human" : "ai", id);
+    Author Named(string id) => _authors.TryGetValue(id, out var a) ? a : new Author(id, Authorship.IsHuman(id) ? Authorship.HumanKind : Authorship.AiKind, id);
 
     /// <summary>The mdcode of the current ledger (for tests/debugging; the sidecar holds the same).</summary>
     public string Serialize() => AuthorshipFile.Serialize(_lines, Named);

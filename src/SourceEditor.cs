@@ -16,9 +16,9 @@ internal sealed class SourceEditor : IDisposable
     /// <summary>Author kinds and their line tints, light and dark.</summary>
     private static readonly (string Kind, string Light, string Dark)[] AuthorTints =
     [
-        ("human", "#def7ed", "#133f34"),
-        ("ai", "#ede7fe", "#2e2650"),
-        ("external", "#fef1d6", "#3a3014"),
+        (Authorship.HumanKind, "#def7ed", "#133f34"),
+        (Authorship.AiKind, "#ede7fe", "#2e2650"),
+        (Authorship.ExternalKind, "#fef1d6", "#3a3014"),
     ];
 
     private readonly Adw.ClampScrollable _clamp;
@@ -119,11 +119,7 @@ internal sealed class SourceEditor : IDisposable
     }
 
     /// <summary>The UTF-16 index of a buffer position.</summary>
-    private int IndexOf(TextIter iter)
-    {
-        var before = Buffer.GetText(StartIter(), iter, true);
-        return before.Length;
-    }
+    private int IndexOf(TextIter iter) => Buffer.GetText(StartIter(), iter, true).Length;
 
     private TextIter LineIter(int line)
     {
