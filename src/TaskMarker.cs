@@ -29,9 +29,9 @@ internal static class TaskMarker
         while (pos <= text.Length && line <= end)
         {
             // Locate the current line's end.
-            var e = pos;
-            while (e < text.Length && text[e] is not ('\n' or '\r')) e++;
-            var raw = text[pos..e];
+            var lineEnd = pos;
+            while (lineEnd < text.Length && text[lineEnd] is not ('\n' or '\r')) lineEnd++;
+            var raw = text[pos..lineEnd];
             // '>' is trimmed too, so fences inside block quotes are recognised.
             var content = raw.TrimStart(' ', '\t', '>');
             if (fence is not null)
@@ -51,9 +51,9 @@ internal static class TaskMarker
                 if (count == index) return pos + m.Groups[1].Index;
                 count++;
             }
-            if (e >= text.Length) break;
+            if (lineEnd >= text.Length) break;
             // CRLF, LF, then bare CR.
-            pos = e + (text[e] == '\r' && e + 1 < text.Length && text[e + 1] == '\n' ? 2 : 1);
+            pos = lineEnd + (text[lineEnd] == '\r' && lineEnd + 1 < text.Length && text[lineEnd + 1] == '\n' ? 2 : 1);
             line++;
         }
         return -1;
