@@ -6,7 +6,6 @@ namespace MarkdownReader;
 /// <summary>
 /// Puts an HTML fragment on the clipboard in the "HTML Format" wire format, with a plain-text twin for everything else — the pair Outlook, Word, and every rich-text field read to decide they're being handed a formatted message body rather than a .htm file.
 /// </summary>
-/// <remarks>Category theory. **Logic** — CF_HTML byte layout. **Deep module** — one public call, the only place the format's quirks (10-digit headers, absolute byte offsets, UTF-8) live. **High cohesion** — clipboard plumbing and nothing else. **Information hiding** — the header offsets and the clipboard-retry policy.</remarks>
 internal static class ClipboardHtml
 {
     /// <summary>Sets the clipboard to a fragment and its text twin; the plain text is left out when empty. The fragment is exactly what goes between CF_HTML's StartFragment/EndFragment markers. Clipboard writes fail transiently when another process holds the clipboard open, so this retries briefly; persistent failure surfaces as a beep rather than an exception.</summary>

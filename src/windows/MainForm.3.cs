@@ -614,8 +614,8 @@ internal sealed partial class MainForm : Form
     {
         var state = _path == null ? null : AppSettings.FileState(_path);
         // A file with no stored state opens at the default zoom and at the top.
-        _zoom = state?.Item1 ?? AppSettings.DefaultZoom;
-        _previewFraction = state?.Item2 ?? 0;
+        _zoom = state?.Zoom ?? AppSettings.DefaultZoom;
+        _previewFraction = state?.Scroll ?? 0;
     }
 
     /// <summary>Remembers this document's zoom and position, for when a window
