@@ -33,9 +33,9 @@ internal sealed partial class MainForm
         {
             CoreWebView2 core = _webView.CoreWebView2;
             CoreWebView2PrintSettings settings = PrintSettings();
-            settings.MarginTop = 0.85;
-            settings.MarginBottom = 0.8;
-            settings.MarginLeft = settings.MarginRight = 0.75;
+            settings.MarginTop = BrandedPdf.MarginTop;
+            settings.MarginBottom = BrandedPdf.MarginBottom;
+            settings.MarginLeft = settings.MarginRight = BrandedPdf.MarginSide;
             // The branded heading is injected before printing so it appears in the PDF. The &&
             // guard makes this a no-op if the page script lacks the function.
             await core.ExecuteScriptAsync(
