@@ -62,28 +62,26 @@ internal sealed partial class MainWindow
         Action("find-previous", () => FindStepAsync(-1), "<Shift>F3", "<Control><Shift>g");
 
         // Format
-        void mr(string name, Action<MarkdownEditing> body, params string[] a) =>
-            Action(name, () => Format(body), a);
-        mr("bold", e => e.ToggleInline("**", "bold text"), "<Control>b");
-        mr("italic", e => e.ToggleInline("_", "italic text"), "<Control>i");
-        mr("strikethrough", e => e.ToggleInline("~~", "text"), "<Control><Shift>x");
-        mr("inline-code", e => e.ToggleInline("`", "code"));
-        mr("link", e => e.InsertLink(), "<Control>k");
-        for (int lvl = 0; lvl <= 4; lvl++)
+        FormatAction("bold", e => e.ToggleInline("**", "bold text"), "<Control>b");
+        FormatAction("italic", e => e.ToggleInline("_", "italic text"), "<Control>i");
+        FormatAction("strikethrough", e => e.ToggleInline("~~", "text"), "<Control><Shift>x");
+        FormatAction("inline-code", e => e.ToggleInline("`", "code"));
+        FormatAction("link", e => e.InsertLink(), "<Control>k");
+        for (int level = 0; level <= 4; level++)
         {
             // Copies the loop variable because the lambdas capture it. Without the copy, every
             // heading action would see the final value 5.
-            int l = lvl;
+            int heading = level;
             // Level 0 is the paragraph action; levels 1 to 4 map to heading-1 to heading-4.
-            mr(lvl == 0 ? "paragraph" : $"heading-{lvl}", e => e.SetHeading(l));
+            FormatAction(level == 0 ? "paragraph" : $"heading-{level}", e => e.SetHeading(heading));
         }
         // With Shift held the key arrives as the shifted symbol, which is what GTK matches.
-        mr("bulleted-list", e => e.ToggleLineStyle(LineStyle.Bullet), "<Control><Shift>8", "<Control>asterisk");
-        mr("numbered-list", e => e.ToggleLineStyle(LineStyle.Numbered), "<Control><Shift>7", "<Control>ampersand");
-        mr("task-list", e => e.ToggleLineStyle(LineStyle.Task), "<Control><Shift>9", "<Control>parenleft");
-        mr("quote", e => e.ToggleLineStyle(LineStyle.Quote));
-        mr("code-block", e => e.InsertCodeBlock());
-        mr("rule", e => e.InsertRule());
+        FormatAction("bulleted-list", e => e.ToggleLineStyle(LineStyle.Bullet), "<Control><Shift>8", "<Control>asterisk");
+        FormatAction("numbered-list", e => e.ToggleLineStyle(LineStyle.Numbered), "<Control><Shift>7", "<Control>ampersand");
+        FormatAction("task-list", e => e.ToggleLineStyle(LineStyle.Task), "<Control><Shift>9", "<Control>parenleft");
+        FormatAction("quote", e => e.ToggleLineStyle(LineStyle.Quote));
+        FormatAction("code-block", e => e.InsertCodeBlock());
+        FormatAction("rule", e => e.InsertRule());
         Action("insert-image", () => InsertImageAsync(), "<Control><Shift>i");
         Action("insert-table", () => InsertTableAsync());
         foreach (var (name, op) in TableCommands)
@@ -283,10 +281,10 @@ internal sealed partial class MainWindow
         var panes = Section(("Show Sidebar", "sidebar", "<Control><Shift>l"),
             ("Show Terminal", "terminal", "<Control>grave"), ("Show Status Bar", "status-bar", null),
             ("Show Authorship", "authorship", "<Control><Alt>a"), ("Line Numbers", "line-numbers", null));
-        var au = Gio.Menu.New();
-        au.AppendSection(null, Section(("Track Authorship (Who Wrote What)", "track-authorship", null)));
-        au.AppendSection(null, Section(("Clear Authorship History…", "clear-authorship", null)));
-        panes.AppendSubmenu("Authorship", au);
+        var authorship = Gio.Menu.New();
+        authorship.AppendSection(null, Section(("Track Authorship (Who Wrote What)", "track-authorship", null)));
+        authorship.AppendSection(null, Section(("Clear Authorship History…", "clear-authorship", null)));
+        panes.AppendSubmenu("Authorship", authorship);
         view.AppendSection(null, panes);
         view.AppendSection(null, Section(("Back", "back", "<Alt>Left"), ("Forward", "forward", "<Alt>Right")));
         view.AppendSection(null, Section(("Zoom In", "zoom-in", "<Control>plus"), ("Zoom Out", "zoom-out", "<Control>minus"), ("Actual Size (100%)", "zoom-reset", "<Control>0")));
