@@ -26,7 +26,7 @@ internal static partial class Program
     {
         // A launch is "no file named" only when none of the arguments is a real
         // file.
-        var namedFile = args.Where(File.Exists).Select(Path.GetFullPath).ToList();
+        var namedFiles = args.Where(File.Exists).Select(Path.GetFullPath).ToList();
 
         // A second copy forwards its files to the one already running and leaves
         // before any of the machinery below begins.
@@ -38,7 +38,7 @@ internal static partial class Program
             AllowSetForegroundWindow(AsfwAny);
 
             // Not answered: this copy starts normally, but listens on no pipe.
-            if (SingleInstance.Forward(SingleInstance.PipeName, namedFile))
+            if (SingleInstance.Forward(SingleInstance.PipeName, namedFiles))
                 return;
 
             // The copy that should have answered didn't; we're the only instance there is.
@@ -53,12 +53,12 @@ internal static partial class Program
         try { RegisterOpenWithCurrentUser(); }
         catch { }
 
-        const string goneAsio = "Markdown Reader couldn't set up its editor component.";
+        const string editorFailure = "Markdown Reader couldn't set up its editor component.";
         // Returns an error message, or null on success; checked before any editor window exists.
-        string? asio = ScintillaNative.Prepare();
-        if (asio != null)
+        string? editorError = ScintillaNative.Prepare();
+        if (editorError != null)
         {
-            MessageBox.Show(goneAsio + "\n\n" + asio, AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(editorFailure + "\n\n" + editorError, AppName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
 
@@ -78,15 +78,15 @@ internal static partial class Program
         }
 
         // A plain launch reopens what was left open last time.
-        if (namedFile.Count == 0 && AppSettings.ReopenDocuments)
-            namedFile.AddRange(AppSettings.SessionFiles.Where(File.Exists));
+        if (namedFiles.Count == 0 && AppSettings.ReopenDocuments)
+            namedFiles.AddRange(AppSettings.SessionFiles.Where(File.Exists));
 
         // Asked in either edition; a Cancel leaves the list empty and Start decides whether to
         // run.
-        if (namedFile.Count == 0)
-            namedFile.AddRange(context.AskForFiles());
+        if (namedFiles.Count == 0)
+            namedFiles.AddRange(context.AskForFiles());
 
-        foreach (var path in namedFile)
+        foreach (var path in namedFiles)
             context.OpenWindow(path);
 
         // False skips the message loop; Main returns and disposes the context.
