@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Threading;
-#pragma warning disable CS0436 // Pango's FromString collides with GTK's generic FromString<T>
 
 namespace MarkdownReader;
 
